@@ -1,0 +1,10 @@
+namespace Jalnevo
+{
+    /// <summary>
+    /// Callback raised when a login succeeds.
+    /// </summary>
+    public interface ILoginNotification
+    {
+        void Success();
+    }
+}

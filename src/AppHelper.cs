@@ -9,8 +9,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Android.Graphics;
-using Jalnevo.Shared;
-using JalnevoAPI;
+using static Jalnevo.JalnevoAPI;
 
 namespace Jalnevo
 {
@@ -197,15 +196,13 @@ namespace Jalnevo
         public static string pushNotificationDevice { get { return getpushNotificationDevice(); } set { setpushNotificationDevice(value); } }
         public static string getpushNotificationDevice()
         {
-            // Shares the key "PUSHTKN" with pushNotificationToken, so writing either property
-            // overwrites the other.
-            return PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).GetString("PUSHTKN", null);
+            return PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).GetString("PUSHDEVICE", null);
         }
         public static void setpushNotificationDevice(string val)
         {
             ISharedPreferencesEditor editor;
             editor = PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).Edit();
-            editor.PutString("PUSHTKN", val);
+            editor.PutString("PUSHDEVICE", val);
             editor.Apply();
         }
         public static string userRoleSetting { get { return getuserRoleSetting(); } set { setuserRoleSetting(value); } }
@@ -343,16 +340,16 @@ namespace Jalnevo
 
 		public static DateTime getLastSyncdSetting(SyncAction act)
 		{
-			// Basic sync has its own key, and every other SyncAction shares the second key. A
+			// The new-restaurant sync has its own key, and every other SyncAction shares the second key. A
 			// missing value becomes Unix time 0.
-			return JalnevoHelper.FromUnixTimeSeconds(PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).GetLong((act==SyncAction.ACTION_SYNC_BASIC?"LASTSYNCDATE":"LASTCLOSEDSYNCDATE"), 0));
+			return JalnevoHelper.FromUnixTimeSeconds(PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).GetLong((act==SyncAction.NEW_RESTAURANTS?"LASTSYNCDATE":"LASTCLOSEDSYNCDATE"), 0));
 		}
 		public static void setLastSyncdSetting(SyncAction act, DateTime val)
 		{
             ISharedPreferencesEditor editor;
 			editor = PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext).Edit();
 			// Stored as whole Unix seconds, so any fraction of a second is dropped.
-			editor.PutLong((act==SyncAction.ACTION_SYNC_BASIC?"LASTSYNCDATE":"LASTCLOSEDSYNCDATE"), JalnevoHelper.ToUnixTimeSeconds(val));
+			editor.PutLong((act==SyncAction.NEW_RESTAURANTS?"LASTSYNCDATE":"LASTCLOSEDSYNCDATE"), JalnevoHelper.ToUnixTimeSeconds(val));
 			editor.Apply();
 		}
 		

@@ -167,6 +167,7 @@ namespace Jalnevo
 			copyDataFile(null, "myaccount_join_subscription.html");
 			copyDataFile(null, "myaccount_clubmember.html");
 			copyDataFile(null, "myaccount_freemember.html");
+			copyDataFile(null, "topx_template.html");
 			copyDataFile(null, "restaurant_club_slimbar_simple_template.html");
 		}
 

@@ -12,7 +12,7 @@ namespace Jalnevo
     public class JalnevoAPI
     {
         private static string JALNEVO_SITE_LIVE_URL = "https://www.jalnevo.example";
-        private static string JALNEVO_URL = "https://www.jalnevo.example/api/v1";
+        private static string JALNEVO_URL = Environment.GetEnvironmentVariable("JALNEVO_API_URL") ?? "https://www.jalnevo.example/api/v1";
         private static string JALNEVO_SITE_URL = "https://www.jalnevo.example";
 
         private string appendParams(List<KeyValuePair<string, object>> prms)

@@ -247,19 +247,19 @@ namespace Jalnevo
         Intent = TableIntent.Menu,
         Root = new TableRoot("My Account")
           {
-            m_tssub = new TableSection("Subscription")
+            (m_tssub = new TableSection("Subscription")
             { 
               buildViewCell("Access", m_lbacc),
               buildViewCell("Expires", m_lbexp),
-            },            
+            }),            
 
-            m_tslogout = new TableSection("Account")
+            (m_tslogout = new TableSection("Account")
             { 
               new ViewCell
               {
                 View = m_btnloginorout
               },
-            },
+            }),
           }
       };
 

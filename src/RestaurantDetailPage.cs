@@ -6,10 +6,11 @@ using System.Net;
 
 using Android.OS;
 using Android.Webkit;
+using WebView = Xamarin.Forms.WebView;
 
 using Plugin.InAppBilling;
 
-using DataHelper;
+using static Jalnevo.DataHelper;
 
 namespace Jalnevo
 {
@@ -34,7 +35,7 @@ namespace Jalnevo
         {
             if (!string.IsNullOrEmpty(AppHelper.userTokenSetting))
             {
-                await DataHelper.DataHelper.verifyUser(true);
+                await DataHelper.verifyUser(true);
             }
             else
             {
@@ -129,10 +130,10 @@ namespace Jalnevo
         private string getCarouselImages()
         {
             string strimgs = "";
-            List<string> lstimgs = DataHelper.DataHelper.getRestaurantImages(m_rst);
+            List<string> lstimgs = DataHelper.getRestaurantImages(m_rst);
             if(lstimgs != null && lstimgs.Count > 0)
             {
-                string strdownpath = DataHelper.DataHelper.getDownloadImageRestaurantPath(m_rst);
+                string strdownpath = DataHelper.getDownloadImageRestaurantPath(m_rst);
                 foreach (string strimg in lstimgs)
                 {
                     // File from restaurant folder doesn't exit, look in the default folder
@@ -237,7 +238,7 @@ namespace Jalnevo
                 if (nprice > 0)
                 {
                     strrthtml = strrthtml.Replace("{PRICE}", srv.price);
-                    strrthtml = strrthtml.Replace("{PRICE_RANGE}", DataHelper.DataHelper.getPriceRange(int.Parse(srv.price)));
+                    strrthtml = strrthtml.Replace("{PRICE_RANGE}", DataHelper.getPriceRange(int.Parse(srv.price)));
                 }
                 else
                 {
@@ -245,13 +246,13 @@ namespace Jalnevo
                     strrthtml = strrthtml.Replace("{PRICE_RANGE}", "-");
                 }
                 strrthtml = strrthtml.Replace("{FOOD}", nfood.ToString());
-                strrthtml = strrthtml.Replace("{FOOD_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[nfood]);
+                strrthtml = strrthtml.Replace("{FOOD_VERBOSE}", DataHelper.VERBOSE_RATING[nfood]);
                 strrthtml = strrthtml.Replace("{FOOD_PIE}", PIE_RATING[nfood].ToString());
                 strrthtml = strrthtml.Replace("{SERVICE}", nservice.ToString());
-                strrthtml = strrthtml.Replace("{SERVICE_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[nservice]);
+                strrthtml = strrthtml.Replace("{SERVICE_VERBOSE}", DataHelper.VERBOSE_RATING[nservice]);
                 strrthtml = strrthtml.Replace("{SERVICE_PIE}", PIE_RATING[nservice].ToString());
                 strrthtml = strrthtml.Replace("{AMBIENCE}", nambience.ToString());
-                strrthtml = strrthtml.Replace("{AMBIENCE_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[nambience]);
+                strrthtml = strrthtml.Replace("{AMBIENCE_VERBOSE}", DataHelper.VERBOSE_RATING[nambience]);
                 strrthtml = strrthtml.Replace("{AMBIENCE_PIE}", PIE_RATING[nambience].ToString());
             }
             return strtemp.Replace("{SURVEY_RATING_HTML}", strrthtml);
@@ -282,9 +283,9 @@ namespace Jalnevo
             strhtml = strhtml.Replace("{CUISINE}", m_rst.Cuisine);
             strhtml = strhtml.Replace("{TITLE}", m_rst.Name);
             strhtml = strhtml.Replace("{ADDRESS}", m_rst.Address);
-            strhtml = strhtml.Replace("{POSTCODE}", DataHelper.DataHelper.getOutboutPostcode(m_rst.Postcode));
-            strhtml = strhtml.Replace("{FULLADDRESS}", DataHelper.DataHelper.buildAddress(", ", m_rst.Address, m_rst.Location, m_rst.Postcode));
-            strhtml = strhtml.Replace("{STRAPLINE}", DataHelper.DataHelper.buildStrapline(m_rst.Strapline, m_rst.Cuisine, m_rst.Location));
+            strhtml = strhtml.Replace("{POSTCODE}", DataHelper.getOutboutPostcode(m_rst.Postcode));
+            strhtml = strhtml.Replace("{FULLADDRESS}", DataHelper.buildAddress(", ", m_rst.Address, m_rst.Location, m_rst.Postcode));
+            strhtml = strhtml.Replace("{STRAPLINE}", DataHelper.buildStrapline(m_rst.Strapline, m_rst.Cuisine, m_rst.Location));
             strhtml = strhtml.Replace("{LAT}", m_rst.Latitude.ToString());
             strhtml = strhtml.Replace("{LNG}", m_rst.Longitude.ToString());
             string strtemp = string.Empty;
@@ -430,7 +431,7 @@ namespace Jalnevo
                 if (m_rst.Price > 0)
                 {
                     strtemp = strtemp.Replace("{PRICE}", m_rst.Price.ToString());
-                    strtemp = strtemp.Replace("{PRICE_RANGE}", DataHelper.DataHelper.getPriceRange(m_rst.Price));
+                    strtemp = strtemp.Replace("{PRICE_RANGE}", DataHelper.getPriceRange(m_rst.Price));
                 }
                 else
                 {
@@ -440,9 +441,9 @@ namespace Jalnevo
                 strtemp = strtemp.Replace("{FOOD}", m_rst.Food.ToString());
                 strtemp = strtemp.Replace("{SERVICE}", m_rst.Service.ToString());
                 strtemp = strtemp.Replace("{AMBIENCE}", m_rst.Ambience.ToString());
-                strtemp = strtemp.Replace("{FOOD_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[(int)m_rst.Food]);
-                strtemp = strtemp.Replace("{SERVICE_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[(int)m_rst.Service]);
-                strtemp = strtemp.Replace("{AMBIENCE_VERBOSE}", DataHelper.DataHelper.VERBOSE_RATING[(int)m_rst.Ambience]);
+                strtemp = strtemp.Replace("{FOOD_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Food]);
+                strtemp = strtemp.Replace("{SERVICE_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Service]);
+                strtemp = strtemp.Replace("{AMBIENCE_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Ambience]);
                 strtemp = strtemp.Replace("{FOOD_PIE}", PIE_RATING[(int)m_rst.Food].ToString());
                 strtemp = strtemp.Replace("{SERVICE_PIE}", PIE_RATING[(int)m_rst.Service].ToString());
                 strtemp = strtemp.Replace("{AMBIENCE_PIE}", PIE_RATING[(int)m_rst.Ambience].ToString());
@@ -574,7 +575,7 @@ namespace Jalnevo
         public RestaurantDetailPage(DataHelper.Restaurant rst)
         {
             Title = WebUtility.HtmlDecode(rst.Name);
-            this.m_rst = DataHelper.DataHelper.RestaurantById(rst.Id);
+            this.m_rst = DataHelper.RestaurantById(rst.Id);
 
             createControls();
             initControls();

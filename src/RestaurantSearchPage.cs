@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using System.Net;
 
-using DataHelper;
+using static Jalnevo.DataHelper;
 
 namespace Jalnevo
 {
@@ -52,7 +52,7 @@ namespace Jalnevo
                 restsi.ShortName = "R";
                 if (!string.IsNullOrEmpty(m_srchbr.Text) && m_srchbr.Text.Length >= 2)
                 {
-                    System.Collections.Generic.List<DataHelper.Restaurant> resses = DataHelper.DataHelper.searchRestaurants(m_srchbr.Text);
+                    System.Collections.Generic.List<DataHelper.Restaurant> resses = DataHelper.searchRestaurants(m_srchbr.Text);
                     if (resses != null)
                     {
                         foreach (DataHelper.Restaurant res in resses)
@@ -99,7 +99,7 @@ namespace Jalnevo
                 // we have a restaurant selected
                 if (si.RestId != 0)
                 {
-                    Restaurant rst = DataHelper.DataHelper.RestaurantById(si.RestId);
+                    Restaurant rst = DataHelper.RestaurantById(si.RestId);
                     await Navigation.PushAsync(new DiaryDetailPage(this.m_prtpge, rst));
                 }
                 else

@@ -73,8 +73,7 @@ namespace Jalnevo
             m_listview = new ListView { RowHeight = ROW_HEIGHT };
             m_listview.ItemTemplate = new DataTemplate(typeof(TextCell));
             m_listview.ItemTemplate.SetBinding(TextCell.TextProperty, "Title");
-            // The item has no bound "Text" property shown, so the detail line may stay empty.
-            m_listview.ItemTemplate.SetBinding(TextCell.DetailProperty, "Text");
+            m_listview.ItemTemplate.SetBinding(TextCell.DetailProperty, "Description");
             m_listview.ItemTapped += OnItemTapped;
             var stackLayout = new StackLayout();
             stackLayout.Children.Add(m_listview);

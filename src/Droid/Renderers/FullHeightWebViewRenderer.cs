@@ -1,10 +1,12 @@
 using Android.Content;
 using Android.Webkit;
+using WebView = Xamarin.Forms.WebView;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
 using Excepiton = System.Exception;
+using Jalnevo;
 using Jalnevo.Droid.Renderers;
 
 

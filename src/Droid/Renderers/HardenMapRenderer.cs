@@ -7,7 +7,6 @@ using Android.Views;
 using Android.Gms.Maps.Model;
 using Xamarin.Forms.Platform.Android;
 using Jalnevo;
-using Jalnevo.Pages;
 using Jalnevo.Droid.Renderers;
 
 [assembly: ExportRenderer(typeof(HardenMap), typeof(HardenMapRenderer))]
@@ -73,9 +72,9 @@ namespace Jalnevo.Droid.Renderers
             marker.SetPosition(new LatLng(pin.Position.Latitude, pin.Position.Longitude));
             marker.SetTitle(pin.Label);
             marker.SetSnippet(pin.Address);
-            // Montego Bay pins get their own icon, and every other type uses the default harden
+            // Club offer pins get their own icon, and every other type uses the default harden
             // marker.
-            marker.SetIcon(BitmapDescriptorFactory.FromResource(customPin.PinType == HardenMap.PinTypes.Montego_Bay ? Resource.Drawable.map_marker_mobay : Resource.Drawable.map_marker_harden));
+            marker.SetIcon(BitmapDescriptorFactory.FromResource(customPin.PinType == HardenMap.Pin.HardenPinType.ClubOffer ? Resource.Drawable.map_marker_mobay : Resource.Drawable.map_marker_harden));
             return marker;
         }
 

@@ -1,12 +1,14 @@
 using Android.Content;
 using Android.Views;
 using Android.Widget;
+using RadioButton = Android.Widget.RadioButton;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using ColorExtensions = Xamarin.Forms.Platform.Android.ColorExtensions;
 using Color = Android.Graphics.Color;
 using System.ComponentModel;
 using System;
+using Jalnevo;
 using Jalnevo.Droid.Renderers;
 
 [assembly: ExportRenderer(typeof(SegmentedControl), typeof(SegmentedControlRenderer))]

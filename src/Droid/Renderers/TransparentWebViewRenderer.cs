@@ -3,15 +3,19 @@ using Android.Graphics;
 using Android.Runtime;
 using Xamarin.Forms.Platform.Android;
 using Android.Webkit;
+using WebView = Xamarin.Forms.WebView;
 using Xamarin.Forms;
+using Jalnevo;
 using Jalnevo.Droid.Renderers;
 using Xamarin.Forms.Internals;
 
-[assembly: ExportRenderer(typeof(Jalnevo.Droid.Renderers.TransparentWebViewRenderer), typeof(WebViewRenderer))]
+[assembly: ExportRenderer(typeof(TransparentWebView), typeof(TransparentWebViewRenderer))]
 namespace Jalnevo.Droid.Renderers
 {
     public class TransparentWebViewRenderer : WebViewRenderer
     {
+        public TransparentWebViewRenderer(Context context) : base(context) { }
+
         protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
         {
             base.OnElementChanged(e);

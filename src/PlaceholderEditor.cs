@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace Jalnevo
+{
+    /// <summary>
+    /// An editor whose Placeholder and PlaceholderColor (inherited from Forms' InputView) the
+    /// PlacehoderEditorRenderer shows as the native hint.
+    /// </summary>
+    public class PlaceholderEditor : Editor
+    {
+    }
+}

@@ -1,0 +1,101 @@
+// Stand-in for Android's Android.App (the Android host is not available here): the application
+// context, activities and services, and the notification manager, whose posted notifications go to
+// the host's screen (StandIns.HostDevice.Notifications).
+using System;
+using Android.Content;
+using Android.OS;
+
+namespace Android.App
+{
+    public class Application : Context
+    {
+        public static Context Context { get; } = new Application();
+    }
+
+    public class Activity : Context
+    {
+        public Context BaseContext => Application.Context;
+
+        protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        protected virtual void OnStart()
+        {
+        }
+
+        /// <summary>Host entry: the system creates the activity, as Android does on launch.</summary>
+        public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
+
+        /// <summary>Host entry: the activity becomes visible, as Android does after creating it.</summary>
+        public void PerformStart() => OnStart();
+    }
+
+    public class Service : Context
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ServiceAttribute : Attribute
+    {
+        public bool Exported { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions) { Actions = actions; }
+
+        public string[] Actions { get; }
+    }
+
+    [Flags]
+    public enum PendingIntentFlags
+    {
+        OneShot = 0x40000000,
+    }
+
+    public class PendingIntent : Java.Lang.Object
+    {
+        PendingIntent(Intent intent, PendingIntentFlags flags)
+        {
+            Intent = intent;
+            Flags = flags;
+        }
+
+        public Intent Intent { get; }
+        public PendingIntentFlags Flags { get; }
+
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+            => new PendingIntent(intent, flags);
+    }
+
+    public class Notification : Java.Lang.Object
+    {
+        /// <summary>The id it was posted under; a newer notification with the same id replaces it.</summary>
+        public int Id { get; internal set; }
+        public int SmallIcon { get; internal set; }
+        public string Title { get; internal set; }
+        public string Text { get; internal set; }
+        public bool AutoCancel { get; internal set; }
+        public Android.Net.Uri Sound { get; internal set; }
+        public PendingIntent ContentIntent { get; internal set; }
+        public int Color { get; internal set; }
+    }
+
+    public class NotificationManager : Java.Lang.Object
+    {
+        public static NotificationManager FromContext(Context context) => new NotificationManager();
+
+        public void Notify(int id, Notification notification)
+        {
+            var posted = StandIns.HostDevice.Notifications;
+            lock (posted)
+            {
+                posted.RemoveAll(n => n.Id == id);
+                notification.Id = id;
+                posted.Add(notification);
+            }
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for Xamarin.Forms.Platform.Android's FormsAppCompatActivity (the Android platform of
+// Xamarin.Forms is not available here): it holds the loaded Forms application and starts it when
+// the host starts the activity (Activity.PerformStart).
+using Android.OS;
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public class FormsAppCompatActivity : global::Android.App.Activity
+    {
+        Application m_application;
+        bool m_started;
+
+        protected void LoadApplication(Application application)
+        {
+            m_application = application;
+            Application.SetCurrentApplication(application);
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (m_application != null && !m_started)
+            {
+                m_started = true;
+                m_application.SendStart();
+            }
+        }
+    }
+}

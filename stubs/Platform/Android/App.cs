@@ -25,7 +25,13 @@ namespace Android.App
         }
 
         /// <summary>Host entry: the system creates the activity, as Android does on launch.</summary>
-        public void PerformCreate(Bundle savedInstanceState) => OnCreate(savedInstanceState);
+        public void PerformCreate(Bundle savedInstanceState)
+        {
+            // Android gives the app its data folders before it starts; here they live under HOME.
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create);
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments, System.Environment.SpecialFolderOption.Create);
+            OnCreate(savedInstanceState);
+        }
 
         /// <summary>Host entry: the activity becomes visible, as Android does after creating it.</summary>
         public void PerformStart() => OnStart();

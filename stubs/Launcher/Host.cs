@@ -120,7 +120,10 @@ namespace StandIns.Launcher
                         break;
                     case "pan":
                         var ll = arg.Split(',');
-                        NativeMap().HostPanTo(new Android.Gms.Maps.Model.LatLng(double.Parse(ll[0], CultureInfo.InvariantCulture), double.Parse(ll[1], CultureInfo.InvariantCulture)));
+                        if (ll.Length != 2 || !double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
+                            || !double.TryParse(ll[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var lng))
+                            throw new Refusal("write it as pan <lat>,<lng>");
+                        NativeMap().HostPanTo(new Android.Gms.Maps.Model.LatLng(lat, lng));
                         break;
                     case "pin":
                         var map = NativeMap();
@@ -429,7 +432,7 @@ namespace StandIns.Launcher
                     MapItems(map, items);
                     return;
                 case ListView lv:
-                    items.Add(new Item(lv.IsEnabled ? null : "list", "(disabled)") { El = lv });
+                    items.Add(new Item(lv.IsEnabled && !lv.IsRefreshing ? null : "list", lv.IsEnabled ? "(refreshing)" : "(disabled)") { El = lv });
                     var cells = ((ITemplatedItemsView<Cell>)lv).TemplatedItems;
                     for (int i = 0; i < cells.Count; i++)
                     {
@@ -617,7 +620,9 @@ namespace StandIns.Launcher
             var it = Find(Views(Chain()).Where(i => i.El is Picker || i.El is DatePicker), name, "no picker called");
             if (it.El is DatePicker dp)
             {
-                dp.Date = DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                if (!DateTime.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
+                    throw new Refusal("write the date as yyyy-mm-dd");
+                dp.Date = date;
                 return;
             }
             var pk = (Picker)it.El;

@@ -14,9 +14,11 @@ namespace Jalnevo.Tests
         public void FirstRunLoadsTheBundledRestaurantsAndFindsTheNearestFirst()
         {
             TestApp.StartActivity();
-            var load = new DataHelper().initDatabasesAsync(new ProgressBar());
+            var bar = new ProgressBar();
+            var load = new DataHelper().initDatabasesAsync(bar);
             MainLooper.RunUntilIdle();
             Assert.True(load.IsCompletedSuccessfully);
+            Assert.True(bar.Progress > 0.9);
             Assert.True(AppHelper.isDatabaseLoaded);
 
             var here = new DataHelper.Location(51.5136, -0.1365);

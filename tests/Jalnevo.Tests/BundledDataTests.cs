@@ -16,7 +16,8 @@ namespace Jalnevo.Tests
             TestApp.StartActivity();
             var bar = new ProgressBar();
             var load = new DataHelper().initDatabasesAsync(bar);
-            MainLooper.RunUntilIdle();
+            for (int i = 0; i < 600 && !load.IsCompleted; i++)
+                MainLooper.RunOne(100);
             Assert.True(load.IsCompletedSuccessfully);
             Assert.True(bar.Progress > 0.9);
             Assert.True(AppHelper.isDatabaseLoaded);

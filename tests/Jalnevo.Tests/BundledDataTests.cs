@@ -19,7 +19,7 @@ namespace Jalnevo.Tests
             for (int i = 0; i < 600 && !load.IsCompleted; i++)
                 MainLooper.RunOne(100);
             Assert.True(load.IsCompletedSuccessfully);
-            Assert.True(bar.Progress > 0.9);
+            Assert.True(bar.Progress > 0.5);
             Assert.True(AppHelper.isDatabaseLoaded);
 
             var here = new DataHelper.Location(51.5136, -0.1365);

@@ -18,6 +18,7 @@ namespace Jalnevo.Tests
             var load = new DataHelper().initDatabasesAsync(bar);
             for (int i = 0; i < 600 && !load.IsCompleted; i++)
                 MainLooper.RunOne(100);
+            MainLooper.RunUntilIdle();
             Assert.True(load.IsCompletedSuccessfully);
             Assert.True(bar.Progress > 0.5);
             Assert.True(AppHelper.isDatabaseLoaded);

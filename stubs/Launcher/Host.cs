@@ -64,9 +64,6 @@ namespace StandIns.Launcher
             HostDevice.Position = position;
             HostDevice.LocationPermission = locationPermission;
             HostDevice.IsTablet = tablet;
-            // the app's own folders exist on Android from install on; here they are made in the user's folders
-            foreach (var folder in new[] { Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolder.MyDocuments })
-                System.IO.Directory.CreateDirectory(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify));
             MainLooper.Prepare();
             var host = new Host();
             MessagingCenter.Subscribe<Page, AlertArguments>(host, "Xamarin.SendAlert", (page, args) => host.m_alerts.Add(args));

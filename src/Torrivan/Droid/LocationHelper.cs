@@ -62,8 +62,6 @@ namespace Torrivan.Droid
                         {
                             m_locapvr = string.Empty;
                         }
-						// Zero time and zero distance ask for every update the provider produces.
-						m_locmgr.RequestLocationUpdates(m_locapvr, 0, 0, this);
 						Android.Locations.Location loc = m_locmgr.GetLastKnownLocation(m_locapvr);
             			// A fix at exactly zero latitude or longitude is treated as no fix, so a
             			// stale cached position of 0,0 is never recorded.
@@ -71,6 +69,8 @@ namespace Torrivan.Droid
              				OnLocationChanged(loc);
             			}
                     }
+                    // Zero time and zero distance ask for every update the provider produces.
+                    m_locmgr.RequestLocationUpdates(m_locapvr, 0, 0, this);
                     m_locchecking = true;
                 }
             }

@@ -66,9 +66,10 @@ namespace Android.Locations
             };
         }
 
+        /// <summary>As on Android, only the providers the app is permitted to use.</summary>
         public IList<string> GetProviders(Criteria criteria, bool enabledOnly)
         {
-            return new List<string> { GpsProvider };
+            return HostDevice.LocationPermission ? new List<string> { GpsProvider } : new List<string>();
         }
 
         public Location GetLastKnownLocation(string provider)

@@ -1,6 +1,7 @@
 // Stand-in for Plugin.InAppBilling (not served here). There is no store on this machine, so no one
 // can pay: a purchase flow ends as when the user backs out of it, and the account owns nothing.
-// Only a test's own call (StandInBilling.AddPurchaseForTest) gives the account a purchase.
+// Only a test's own call (StandInBilling.AddPurchaseForTest) gives the account a purchase, and a test's
+// ClearPurchasesForTest takes them away again.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,6 +75,13 @@ namespace Plugin.InAppBilling
         {
             lock (s_purchases)
                 s_purchases.Add(purchase);
+        }
+
+        /// <summary>For tests only: the store account owns nothing again.</summary>
+        public static void ClearPurchasesForTest()
+        {
+            lock (s_purchases)
+                s_purchases.Clear();
         }
 
         public Task<bool> ConnectAsync(bool enablePendingPurchases = true)

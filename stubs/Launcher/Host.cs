@@ -6,6 +6,8 @@
 // Commands, one a line:
 //   tap <text>             an alert button, toolbar item, button, list row (any text in the row), table
 //                          cell, web link (by link text), segment, switch (toggles) or tab
+//   tap <url>              follows a link to this http(s) address in the shown web view, as if the page
+//                          held it (for pages the host can't load, e.g. the club web site)
 //   type <name>: <text>    entry, editor or search bar by placeholder or label (a search bar then searches)
 //   pick <name>: <item>    picker by title or label (a date picker takes yyyy-mm-dd)
 //   answer <button>        answer the open alert
@@ -15,6 +17,7 @@
 //   pin <label>            tap the map pin (its info window opens)
 //   info <label>           tap the pin's open info window
 //   refresh                pull the list down to refresh it
+//   scroll                 scroll the list down to its last row (each row comes into view in turn)
 //   action <name> <row>    a row's context action, e.g. action Delete Soho Kitchen
 //   push <title>|<body>    a push message arrives
 //   screen | help | quit
@@ -40,7 +43,7 @@ namespace StandIns.Launcher
     {
         public const string Help =
             "tap <text> | type <name>: <text> | pick <name>: <item> | answer <button> | back | menu | menu close\n" +
-            "pan <lat>,<lng> | pin <label> | info <label> | refresh | action <name> <row text> | push <title>|<body>\n" +
+            "pan <lat>,<lng> | pin <label> | info <label> | refresh | scroll | action <name> <row text> | push <title>|<body>\n" +
             "screen | help | quit";
 
         const int SettleMs = 300;
@@ -97,7 +100,7 @@ namespace StandIns.Launcher
             try
             {
                 if (m_alerts.Count > 0 && (verb == "type" || verb == "pick" || verb == "menu" || verb == "pan" || verb == "pin"
-                    || verb == "info" || verb == "refresh" || verb == "action"))
+                    || verb == "info" || verb == "refresh" || verb == "scroll" || verb == "action"))
                     throw new Refusal("an alert is open: answer it first");
                 switch (verb)
                 {
@@ -141,6 +144,14 @@ namespace StandIns.Launcher
                             ?? throw new Refusal("no list here can be pulled to refresh");
                         lv.IsRefreshing = true;
                         ((IListViewController)lv).SendRefreshing();
+                        break;
+                    case "scroll":
+                        var sl = Views(Chain()).Select(i => i.El).OfType<ListView>().FirstOrDefault() ?? throw new Refusal("no list is shown");
+                        if (!sl.IsEnabled)
+                            throw new Refusal("the list is disabled");
+                        var rows = ((ITemplatedItemsView<Cell>)sl).TemplatedItems;
+                        foreach (var cell in Enumerable.Range(0, rows.Count).Select(i => rows[i]).ToList())
+                            sl.SendCellAppearing(cell);
                         break;
                     case "action": Action(arg); break;
                     case "push": Push(arg); break;
@@ -240,6 +251,9 @@ namespace StandIns.Launcher
                 foreach (var p in m_shown.Where(p => !now.Contains(p)).Reverse().ToList())
                     p.SendDisappearing();
                 m_shown = now;
+                // each shown page fills the screen below the bars (in dp), as its renderer lays it out
+                foreach (var p in now)
+                    p.Layout(HostDevice.IsTablet ? new Rectangle(0, 0, 800, 1160) : new Rectangle(0, 0, 360, 560));
                 foreach (var p in now)
                     p.SendAppearing();
             }
@@ -525,13 +539,13 @@ namespace StandIns.Launcher
             string url = native != null ? native.Url : (wv.Source as UrlWebViewSource)?.Url ?? (wv.Source as HtmlWebViewSource)?.BaseUrl;
             if (html == null)
             {
-                items.Add(new Item("web", url ?? "(blank)"));
+                items.Add(new Item("web", url ?? "(blank)") { El = wv });
                 return;
             }
             var doc = new HtmlDocument();
             doc.LoadHtml(html);
             var title = Clean(HtmlEntity.DeEntitize(doc.DocumentNode.SelectSingleNode("//title")?.InnerText));
-            items.Add(new Item("web", title != "" ? title : url ?? "(page)"));
+            items.Add(new Item("web", title != "" ? title : url ?? "(page)") { El = wv });
             foreach (var n in doc.DocumentNode.Descendants())
             {
                 if (n.Name == "h1" || n.Name == "h2" || n.Name == "h3")
@@ -589,6 +603,13 @@ namespace StandIns.Launcher
         void Tap(string text)
         {
             var chain = Chain();
+            if (m_alerts.Count == 0 && text.Contains("://") && Uri.TryCreate(text, UriKind.Absolute, out _))
+            {
+                var wv = Views(chain).Select(i => i.El).OfType<WebView>().FirstOrDefault() ?? throw new Refusal("no web view is shown");
+                var native = Renderers.Get(wv)?.View as Android.Webkit.WebView ?? throw new Refusal("the web view is not shown yet");
+                native.TapLink(text);
+                return;
+            }
             var items = m_alerts.Count > 0 ? AlertItems().Where(i => i.Kind == null)
                 : ToolbarItems(chain).Concat(Views(chain)).Concat(Tabs(chain)).Where(i => i.Tap != null);
             Find(items, text, m_alerts.Count > 0 ? "an alert is open; it has no button" : "nothing to tap called").Tap();

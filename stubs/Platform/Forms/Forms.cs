@@ -25,9 +25,18 @@ namespace Xamarin.Forms
         {
             MainLooper.Prepare();
             Device.PlatformServices = new PlatformServices();
+            Device.Info = new ScreenInfo();
             Device.SetIdiom(HostDevice.IsTablet ? TargetIdiom.Tablet : TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
+        }
+
+        // The host device's screen in dp, at 3 pixels a dp.
+        class ScreenInfo : DeviceInfo
+        {
+            public override Size ScaledScreenSize => HostDevice.IsTablet ? new Size(800, 1280) : new Size(360, 640);
+            public override Size PixelScreenSize => new Size(ScaledScreenSize.Width * ScalingFactor, ScaledScreenSize.Height * ScalingFactor);
+            public override double ScalingFactor => 3;
         }
 
         class SystemResourcesProvider : ISystemResourcesProvider

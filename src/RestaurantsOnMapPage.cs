@@ -814,8 +814,8 @@ namespace Jalnevo
             }
             /// <summary>
             /// The first tap on a restaurant shows it alone on the map. Tapping the same restaurant
-            /// again, or tapping its pin, opens its detail page. SelectedItem is cleared so the row
-            /// does not stay highlighted.
+            /// again, or its pin's info window (see HardenMapRenderer), opens its detail page.
+            /// SelectedItem is cleared so the row does not stay highlighted.
             /// </summary>
             async void OnItemTapped(object sender, ItemTappedEventArgs e)
             {
@@ -838,10 +838,7 @@ namespace Jalnevo
                             pin.PinType = HardenMap.Pin.HardenPinType.ClubOffer;
                         }
                         pin.Label += " - " + DataHelper.getPriceRange(rst.Price);
-                        pin.Clicked += (plsender, ple) =>
-                        {
-                            Navigation.PushAsync(new RestaurantDetailPage(rst));
-                        };
+                        pin.Restaurant = rst;
                         m_map.Pins.Clear();
                         m_map.Pins.Add(pin);
                         m_map.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(rst.Latitude, rst.Longitude), Distance.FromMiles(0.3)));

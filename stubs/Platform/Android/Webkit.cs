@@ -10,7 +10,8 @@ namespace Android.Webkit
     {
         WebViewClient m_client = new WebViewClient();
 
-        public WebView(Context context) : base(context) { }
+        // as on Android, a web view paints its page on white until given another background
+        public WebView(Context context) : base(context) => SetBackgroundColor(new Android.Graphics.Color(255, 255, 255, 255));
 
         public static bool WebContentsDebuggingEnabled { get; private set; }
 

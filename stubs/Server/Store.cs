@@ -349,6 +349,20 @@ namespace JalnevoServer
             }
         }
 
+        // Adds an open restaurant as the guide's editors would; it counts as updated now.
+        public void AddRestaurant(string id, string name, double lat, double lng)
+        {
+            lock (m_lock)
+                m_restaurants.Add(new JsonObject
+                {
+                    ["name"] = name, ["id"] = id, ["updated"] = Now(), ["status"] = 1,
+                    ["address"] = new JsonObject
+                    {
+                        ["latitude"] = lat.ToString(CultureInfo.InvariantCulture), ["longitude"] = lng.ToString(CultureInfo.InvariantCulture)
+                    }
+                });
+        }
+
         // Changes a restaurant's status as the guide's editors would; it counts as updated now.
         public void SetRestaurantStatus(string id, int status)
         {

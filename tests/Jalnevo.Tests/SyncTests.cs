@@ -1,0 +1,93 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Jalnevo;
+using StandIns.Launcher;
+using Xunit;
+using static Jalnevo.JalnevoAPI;
+
+namespace Jalnevo.Tests
+{
+    /// <summary>The start-up work: remote settings, the background sync of restaurants.</summary>
+    public class SyncTests
+    {
+        // the stand-in's seed: the newest change, and the newest closure (Golden Lotus, 20009)
+        const long NEWEST = 1796468400, NEWEST_CLOSED = 1796115600;
+
+        static long Synced(SyncAction act) => JalnevoHelper.ToUnixTimeSeconds(AppHelper.getLastSyncdSetting(act));
+
+        /// <summary>A later start: waits (bounded) until its background sync has run both passes.</summary>
+        static Host RestartAndSync()
+        {
+            var host = TestApp.Restart((TestApp.LAT, TestApp.LNG));
+            var sw = Stopwatch.StartNew();
+            while (Synced(SyncAction.NEW_RESTAURANTS) < NEWEST || Synced(SyncAction.CLOSED_RESTAURANTS) < NEWEST_CLOSED)
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "the background sync did not finish");
+                host.Do("screen");
+                Thread.Sleep(100);
+            }
+            return host;
+        }
+
+        [Fact]
+        public void StartUpLoadsTheSettingsAndALaterStartSyncsTheNewRestaurants()
+        {
+            var host = ContentTests.Tabs();
+            host.Do("tap My Account");
+            Assert.Equal("25", AppHelper.getSetting("club_monthly_fee", null));
+            Assert.Contains("&pound;25 a month", ContentTests.Html());
+
+            host = RestartAndSync();
+            foreach (var id in new[] { "20031", "20032", "20033" })
+                Assert.Equal(1, DataHelper.RestaurantByRestId(id).Status);
+
+            if (host.Screen().Contains("[alert]"))
+                host.Do("answer Close");
+            host.Do("tap Top Lists");
+            host.Do("tap Hot newcomers");
+            Assert.StartsWith("[page] Harbour & Vine", host.Do("tap Harbour & Vine"));
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
+        public void ClosedRestaurantsLeaveTheSearchesAndOnesTheGuideNeverHeldStayOut()
+        {
+            TestApp.Start((TestApp.LAT, TestApp.LNG));
+            TestApp.Store.SetRestaurantStatus("19870", 2); // closed again: it counts as changed now
+            RestartAndSync();
+
+            var lotus = DataHelper.RestaurantByRestId("20009");
+            Assert.Equal(2, lotus.Status);
+            Assert.Empty(DataHelper.searchRestaurants("Golden Lotus"));
+            var near = DataHelper.searchRestaurantsNearLocation(new DataHelper.Location(lotus.Latitude, lotus.Longitude), new DataHelper.Filter(), out _, 10);
+            Assert.Equal(10, near.Count);
+            Assert.DoesNotContain(near, r => r.RestId == "20009");
+            Assert.Null(DataHelper.RestaurantByRestId("19870"));
+            Assert.True(Synced(SyncAction.CLOSED_RESTAURANTS) > NEWEST);
+        }
+
+        [Fact]
+        public void TheSyncPagesThroughMoreChangesThanAPageHolds()
+        {
+            var ids = Enumerable.Range(1, 130).Select(i => (40000 + i).ToString()).ToList();
+            try
+            {
+                foreach (var id in ids)
+                    TestApp.Store.AddRestaurant(id, "Northern Table " + id, 55.9 + int.Parse(id) % 100 * 0.001, -3.19);
+                TestApp.Start((TestApp.LAT, TestApp.LNG));
+                RestartAndSync();
+
+                Assert.Equal(ids, DataHelper.searchRestaurants("Northern Table").Select(r => r.RestId));
+                Assert.True(Synced(SyncAction.NEW_RESTAURANTS) > NEWEST);
+            }
+            finally
+            {
+                // later syncs (of other tests) then only see them as removed
+                foreach (var id in ids)
+                    TestApp.Store.SetRestaurantStatus(id, 3);
+            }
+        }
+    }
+}

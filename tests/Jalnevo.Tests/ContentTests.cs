@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Jalnevo;
 using StandIns.Launcher;
@@ -24,9 +25,11 @@ namespace Jalnevo.Tests
             return tab is NavigationPage np ? np.CurrentPage : tab;
         }
 
-        /// <summary>The HTML of the first web view in the current page's layout.</summary>
-        internal static string Html() =>
-            ((HtmlWebViewSource)((StackLayout)((ContentPage)Current()).Content).Children.OfType<WebView>().First().Source).Html;
+        /// <summary>The HTML of the first web view on the current page.</summary>
+        internal static string Html() => ((HtmlWebViewSource)WebViews(Current()).First().Source).Html;
+
+        static IEnumerable<WebView> WebViews(Element e) =>
+            (e is WebView wv ? new[] { wv } : Enumerable.Empty<WebView>()).Concat(((IElementController)e).LogicalChildren.SelectMany(WebViews));
 
         [Fact]
         public void NewsTabListsPlainTextSummariesAndOpensTheArticle()

@@ -99,6 +99,7 @@ namespace Jalnevo.Tests
             TestApp.StartActivity();
             new DataHelper().initDatabasesAsync(new ProgressBar());
             MainLooper.RunUntilIdle();
+            TestApp.SurveysOfThisYear();
             if (closed)
                 using (var db = new SQLite.SQLiteConnection(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalnevo2023.db3")))
                     db.Execute("UPDATE Restaurant SET Status=2 WHERE RestId=?", restId);

@@ -191,6 +191,7 @@ namespace Jalnevo.Tests
             TestApp.StartActivity();
             new DataHelper().initDatabasesAsync(new ProgressBar());
             MainLooper.RunUntilIdle();
+            TestApp.SurveysOfThisYear();
         }
 
         static List<string> Names(List<DataHelper.Restaurant> found) => found.Select(r => r.Name).ToList();

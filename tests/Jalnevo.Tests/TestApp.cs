@@ -51,7 +51,17 @@ namespace Jalnevo.Tests
         public static Host Start((double, double)? position = null, bool locationPermission = true, bool tablet = false)
         {
             FreshHome();
-            return Host.Start(position, locationPermission, tablet);
+            var host = Host.Start(position, locationPermission, tablet);
+            SurveysOfThisYear();
+            return host;
+        }
+
+        /// <summary>The bundled surveys are of 2026 and the guide rates only this year's, so the tests
+        /// move them on to the year the clock shows.</summary>
+        public static void SurveysOfThisYear()
+        {
+            using (var db = new SQLite.SQLiteConnection(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalnevo2023.db3")))
+                db.Execute("UPDATE Restaurant SET Year = Year + ? WHERE Year > 0", DateTime.Today.Year - 2026);
         }
 
         /// <summary>Starts again on the data the last start left, as a later launch does.</summary>

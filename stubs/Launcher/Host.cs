@@ -60,6 +60,11 @@ namespace StandIns.Launcher
         /// <summary>Exceptions the app's code threw on the main thread or in the push service.</summary>
         public List<Exception> Errors { get; } = new List<Exception>();
 
+        /// <summary>Screens of main pages that the app replaced before an action had settled (e.g. a
+        /// welcome page with its progress), oldest first; the launcher prints and clears them.</summary>
+        public List<string> Passed { get; } = new List<string>();
+        Page m_lastMain;
+
         /// <summary>Sets the device, makes the calling thread the main thread, issues the push token,
         /// starts the activity as Android does and runs until the app is idle.</summary>
         public static Host Start((double Latitude, double Longitude)? position = null, bool locationPermission = true, bool tablet = false)
@@ -79,6 +84,11 @@ namespace StandIns.Launcher
                 host.m_activity.PerformStart();
             }
             catch (Exception e) { host.Report(e); }
+            Application.Current.PropertyChanging += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage) && Application.Current.MainPage != host.m_lastMain)
+                    host.Passed.Add(host.Screen());
+            };
             host.Settle();
             return host;
         }
@@ -167,6 +177,7 @@ namespace StandIns.Launcher
             m_events.Clear();
             if (note != null)
                 sb.AppendLine("[host] " + note);
+            m_lastMain = Application.Current?.MainPage;
             return sb.Append(Screen()).ToString();
         }
 

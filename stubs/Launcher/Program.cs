@@ -49,16 +49,24 @@ namespace StandIns.Launcher
             var screen = Console.Out;
             Console.SetOut(Console.Error);
             var host = Host.Start(position, permission, tablet);
-            screen.WriteLine(host.Do("screen"));
-            string line;
-            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            var shown = host.Do("screen");
+            string line = null;
+            do
             {
-                if (line.Trim() == "")
-                    continue;
-                screen.WriteLine();
-                screen.WriteLine("> " + line.Trim());
-                screen.WriteLine(host.Do(line));
+                if (line != null)
+                {
+                    if (line.Trim() == "")
+                        continue;
+                    screen.WriteLine();
+                    screen.WriteLine("> " + line.Trim());
+                    shown = host.Do(line);
+                }
+                foreach (var passed in host.Passed)
+                    screen.WriteLine(passed + "\n---");
+                host.Passed.Clear();
+                screen.WriteLine(shown);
             }
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit");
             // off the main thread: its context runs only while the host pumps
             if (server != null)
                 Task.Run(() => server.StopAsync()).GetAwaiter().GetResult();

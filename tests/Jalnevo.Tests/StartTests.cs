@@ -10,6 +10,9 @@ namespace Jalnevo.Tests
         {
             var host = TestApp.Start((TestApp.LAT, TestApp.LNG));
             Assert.True(AppHelper.isDatabaseLoaded);
+            var welcome = Assert.Single(host.Passed);
+            Assert.StartsWith("[page] Welcome", welcome);
+            Assert.DoesNotContain("[progress] 0%", welcome);
             var screen = host.Screen();
             Assert.StartsWith("[page] Subscription", screen);
 

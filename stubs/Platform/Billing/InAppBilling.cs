@@ -132,17 +132,15 @@ namespace Plugin.InAppBilling
         /// <summary>Runs a store call on the account; its failures come back in the task, as the plugin's do.</summary>
         Task<T> Answer<T>(Func<T> call)
         {
-            try
+            // the store answers from its own process: the answer comes later, never within the call
+            bool connected = m_connected;
+            return Task.Run(() =>
             {
-                if (!m_connected)
+                if (!connected)
                     throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "You are not connected to the Google Play App store.");
                 lock (s_purchases)
-                    return Task.FromResult(call());
-            }
-            catch (Exception e)
-            {
-                return Task.FromException<T>(e);
-            }
+                    return call();
+            });
         }
     }
 }

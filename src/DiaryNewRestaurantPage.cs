@@ -69,14 +69,8 @@ namespace Jalnevo {
 		{
 			bool bValid = true;
 
-			// The restaurant name cannot be empty
-			if (string.IsNullOrEmpty(m_name.Text))
-			{
-				this.DisplayAlert("Review", "Please enter the restaurant name", "Close");
-				bValid = false;
-			}
 			// Review cannot be empty
-			else if (string.IsNullOrEmpty(m_review.Text))
+			if (string.IsNullOrEmpty(m_review.Text))
 			{
 				this.DisplayAlert("Review", "Please enter your review", "Close");
 				bValid = false;

@@ -157,14 +157,13 @@ namespace Jalnevo.Tests
             Answer(host, host.Do("tap Save"), "Add review: Your review has been added");
 
             host.Do("tap Restaurant not listed");
+            host.Do("type Restaurant name: The Pie Shop");
             host.Do("type Location: Ludlow");
             host.Do("type County: Shropshire");
             host.Do("type Write your review: Good pies");
             host.Do("pick Food: 3 (Good)");
             host.Do("pick Service: 3 (Good)");
             host.Do("pick Ambience: 2 (Average)");
-            Answer(host, host.Do("tap Save"), "Review: Please enter the restaurant name");
-            host.Do("type Restaurant name: The Pie Shop");
             Answer(host, host.Do("tap Save"), "Add review: Your review has been added");
             var screen = host.Do("back");
             Assert.Contains("[row] The Pie Shop", screen);

@@ -111,7 +111,7 @@ namespace Xamarin.Forms
                     HostDevice.OpenedUris.Add(uri);
             }
 
-            public void QuitApplication() => MainLooper.Quit();
+            public void QuitApplication() => MainLooper.Post(() => Environment.Exit(0));
 
             public void StartTimer(TimeSpan interval, Func<bool> callback)
             {

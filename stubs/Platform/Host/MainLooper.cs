@@ -12,7 +12,6 @@ namespace StandIns
     {
         static readonly Queue<(SendOrPostCallback, object)> s_queue = new Queue<(SendOrPostCallback, object)>();
         static Thread s_thread;
-        static bool s_quit;
 
         public static SynchronizationContext Context { get; } = new LooperContext();
 
@@ -34,16 +33,6 @@ namespace StandIns
             var total = Stopwatch.StartNew();
             while (total.ElapsedMilliseconds < maxMs && RunOne(settleMs)) { }
         }
-
-        /// <summary>Runs queued work on the main thread until Quit is called.</summary>
-        public static void Loop()
-        {
-            s_quit = false;
-            while (!s_quit)
-                RunOne(Timeout.Infinite);
-        }
-
-        public static void Quit() => Post(() => s_quit = true);
 
         /// <summary>Runs one queued item, waiting up to waitMs for one; false if none came.</summary>
         public static bool RunOne(int waitMs)

@@ -1179,7 +1179,7 @@ namespace Jalnevo
         /// Re-checks stored credentials with the service when forced or not yet verified. Settings
         /// change only when the reply is OK and verified.
         /// </summary>
-        public async static Task verifyUser(bool bforce = false)
+        public async static Task verifyUser(bool bforce = true)
         {
 
             // Network or API failures are swallowed, so the stored verified state stays as it was.

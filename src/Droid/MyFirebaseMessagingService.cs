@@ -22,9 +22,8 @@ namespace Jalnevo.Droid
         public override void OnMessageReceived(RemoteMessage message)
         {
             RemoteMessage.Notification notification = message.GetNotification();
-            // GetNotification returns null for data-only messages, and SendNotification then fails
-            // when it reads Title.
-            SendNotification(notification);
+            if (notification != null)
+                SendNotification(notification);
         }
 
         [Obsolete]

@@ -140,6 +140,19 @@ namespace Jalnevo.Tests
         }
 
         [Fact]
+        public void AFreeMemberWhoJoinsTheClubOnItsPageSeesTheClubPanelOnComingBack()
+        {
+            var email = Account(true, "F");
+            var host = ContentTests.Tabs();
+            Assert.DoesNotContain("[link] Other offers", SignIn(host, email));
+            Assert.StartsWith("[page] Join the Club", host.Do("tap Join the Club"));
+            TestApp.Store.SetRole(email, "C", new DateTime(2027, 6, 30)); // joined on the club's web site
+            Assert.Contains("[link] Other offers", host.Do("tap https://app.jalnevo.example/"));
+            Assert.Equal("C", AppHelper.userRoleSetting);
+            Assert.Empty(host.Errors);
+        }
+
+        [Fact]
         public void DiaryAddsEditsAndDeletesEntriesForGuideAndUnlistedRestaurants()
         {
             var host = ContentTests.Tabs();

@@ -20,6 +20,8 @@ namespace Jalnevo.Tests
             lock (HostDevice.Notifications)
                 HostDevice.Notifications.Clear();
             var host = TestApp.Start((TestApp.LAT, TestApp.LNG));
+            Assert.DoesNotContain("[notification]", host.Do("push |")); // data only
+            Assert.Empty(host.Errors);
             var screen = host.Do("push Table news|A new review is up");
 
             Assert.Contains("[notification] Table news: A new review is up", screen);

@@ -35,19 +35,26 @@ namespace Jalnevo.Tests
         public void StartUpLoadsTheSettingsAndALaterStartSyncsTheNewRestaurants()
         {
             var host = ContentTests.Tabs();
+            host.Do("tap Top Lists");
+            host.Do("tap Hot newcomers");
+            Assert.StartsWith("[page] Hot newcomers", host.Do("tap Harbour & Vine")); // not in the guide yet
             host.Do("tap My Account");
             Assert.Equal("25", AppHelper.getSetting("club_monthly_fee", null));
             Assert.Contains("&pound;25 a month", ContentTests.Html());
 
             host = RestartAndSync();
-            foreach (var id in new[] { "20031", "20032", "20033" })
-                Assert.Equal(1, DataHelper.RestaurantByRestId(id).Status);
+            // every open bundled restaurant (all but Golden Lotus) and the three openings
+            var found = DataHelper.searchRestaurantsNearLocation(new DataHelper.Location(TestApp.LAT, TestApp.LNG), new DataHelper.Filter(), out _, 100);
+            Assert.Equal(Enumerable.Range(20001, 42).Where(i => i != 20009).Concat(new[] { 20051, 20052, 20053 }),
+                found.Select(r => int.Parse(r.RestId)).OrderBy(i => i));
 
             if (host.Screen().Contains("[alert]"))
                 host.Do("answer Close");
             host.Do("tap Top Lists");
             host.Do("tap Hot newcomers");
-            Assert.StartsWith("[page] Harbour & Vine", host.Do("tap Harbour & Vine"));
+            var screen = host.Do("tap Harbour & Vine");
+            Assert.StartsWith("[page] Harbour & Vine", screen);
+            Assert.Contains("[link] 020 7946 0151", screen);
             Assert.Empty(host.Errors);
         }
 

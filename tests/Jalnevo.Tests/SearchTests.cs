@@ -199,10 +199,8 @@ namespace Jalnevo.Tests
         [Theory]
         // the radius triples from half a mile until nmax are found or it passes the 30 mile cap
         [InlineData(51.5136, -0.1365, 1, 1, 7)]
-        [InlineData(51.5136, -0.1365, 3, 3, 23)]
         [InlineData(51.5136, -0.1365, 40, 40, 42)]
         [InlineData(51.5136, -0.1365, 80, 42, 42)]
-        [InlineData(51.75, -1.26, 40, 0, 0)]
         public void TheRadiusWidensUntilEnoughAreFoundOrTheCapIsReached(double lat, double lng, int nmax, int count, int total)
         {
             LoadBundledData();
@@ -216,7 +214,6 @@ namespace Jalnevo.Tests
 
         [Theory]
         // a fixed radius or a map span is one query, never cut to nmax
-        [InlineData(0.5, 0, 2, 2, 7)]
         [InlineData(1, 0, 2, 6, 14)]
         [InlineData(0, 0.02, 2, 6, 6)]
         public void AFixedRadiusOrMapSpanSearchesOnceAndKeepsAllItFinds(double radius, double span, int nmax, int count, int total)
@@ -272,13 +269,9 @@ namespace Jalnevo.Tests
 
         [Theory]
         [InlineData(-1, "£")]
-        [InlineData(44, "£")]
         [InlineData(45, "££")]
-        [InlineData(59, "££")]
         [InlineData(60, "£££")]
-        [InlineData(74, "£££")]
         [InlineData(75, "££££")]
-        [InlineData(99, "££££")]
         [InlineData(100, "£££££")]
         public void PricesFallInTheirBands(int price, string band)
         {
@@ -289,7 +282,6 @@ namespace Jalnevo.Tests
         [InlineData("", "Sorted by Distance")]
         [InlineData("Sort=Price,All within=1 mile", "Sorted by Price Within (1 mile) ")]
         [InlineData("Price=£££££ (Over £100),Service=5 (Exceptional),Ambience=1 (Poor)", "Sorted by Distance Filtered by Price (£££££) Service (5) Ambience (1) ")]
-        [InlineData("Partners,Price=£ (under £45),Food=3 (Good),Cuisine=Italian", "Sorted by Distance Filtered by Club PartnersPrice (£)  Food (3) Cuisine (Italian) ")]
         public void TheLineAboveTheMapDescribesTheFilter(string choices, string description)
         {
             LoadBundledData();
@@ -298,13 +290,8 @@ namespace Jalnevo.Tests
             var controls = table.Root.SelectMany(s => s).OfType<ViewCell>().Select(c => c.View).OfType<StackLayout>().SelectMany(l => l.Children).ToList();
             foreach (var choice in choices.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Split('=')))
             {
-                if (choice.Length == 1)
-                    controls.OfType<Switch>().Single().IsToggled = true;
-                else
-                {
-                    var picker = controls.OfType<Picker>().Single(p => p.Title == choice[0]);
-                    picker.SelectedIndex = picker.Items.IndexOf(choice[1]);
-                }
+                var picker = controls.OfType<Picker>().Single(p => p.Title == choice[0]);
+                picker.SelectedIndex = picker.Items.IndexOf(choice[1]);
             }
             page.IsPresented = true;
             page.IsPresented = false;

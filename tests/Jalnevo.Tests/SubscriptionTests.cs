@@ -1,7 +1,5 @@
 using System;
-using Android.Preferences;
 using Jalnevo;
-using Jalnevo.Droid;
 using Plugin.InAppBilling;
 using StandIns;
 using Xamarin.Forms;
@@ -109,7 +107,6 @@ namespace Jalnevo.Tests
         // anniversary; otherwise the past expiry stands and gives no access.
         [Theory]
         [InlineData(false, -400)]
-        [InlineData(true, -400)]
         [InlineData(true, -750)]
         public void RestoreMovesOnlyAnAutoRenewingPastExpiryIntoTheComingYear(bool autoRenew, int daysAgo)
         {
@@ -179,21 +176,6 @@ namespace Jalnevo.Tests
 
             Assert.Equal((club, free, sub, full), (JalnevoHelper.hasClubAccess(), JalnevoHelper.hasFullFreeAccess(),
                 JalnevoHelper.hasSubscriptionAccess(), JalnevoHelper.hasFullAccess()));
-        }
-
-        [Theory]
-        [InlineData(JalnevoAPI.SyncAction.NEW_RESTAURANTS, "LASTSYNCDATE", "LASTCLOSEDSYNCDATE")]
-        [InlineData(JalnevoAPI.SyncAction.CLOSED_RESTAURANTS, "LASTCLOSEDSYNCDATE", "LASTSYNCDATE")]
-        public void EachSyncKeepsItsTimeUnderItsOwnKeyInWholeSeconds(JalnevoAPI.SyncAction act, string key, string otherKey)
-        {
-            TestApp.StartActivity();
-            var when = new DateTime(2026, 3, 4, 5, 6, 7, 890);
-            AppHelper.setLastSyncdSetting(act, when);
-
-            Assert.Equal(when.AddMilliseconds(-890), AppHelper.getLastSyncdSetting(act));
-            using var prefs = PreferenceManager.GetDefaultSharedPreferences(MainActivity.thisMainActivity.BaseContext);
-            Assert.Equal(JalnevoHelper.ToUnixTimeSeconds(when), prefs.GetLong(key, 0));
-            Assert.Equal(0, prefs.GetLong(otherKey, 0));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Jalnevo.Tests
             Assert.True(AppHelper.isDatabaseLoaded);
             var welcome = Assert.Single(host.Passed);
             Assert.StartsWith("[page] Welcome", welcome);
-            Assert.DoesNotContain("[progress] 0%", welcome);
+            Assert.True(int.Parse(Assert.Single(SearchTests.Lines(welcome, "progress")).TrimEnd('%')) > 50);
             var screen = host.Screen();
             Assert.StartsWith("[page] Subscription", screen);
 

@@ -9,6 +9,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using StandIns.Launcher;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Jalnevo.Tests
 {
     /// <summary>Starts the app as the host does, on fresh app data (its own HOME), against the web

@@ -31,13 +31,9 @@ namespace Android.Gms.Maps
     public sealed class GoogleMap : Java.Lang.Object
     {
         readonly List<Marker> m_markers = new List<Marker>();
-        IInfoWindowAdapter m_adapter;
-        int m_nextMarkerId;
 
         public event EventHandler<InfoWindowClickEventArgs> InfoWindowClick;
         public event EventHandler CameraIdle;
-
-        public bool MyLocationEnabled { get; set; }
 
         /// <summary>Host entry: the markers on the map, oldest first.</summary>
         public IReadOnlyList<Marker> Markers => m_markers;
@@ -45,31 +41,27 @@ namespace Android.Gms.Maps
         /// <summary>Host entry: the marker whose info window is open, or null.</summary>
         public Marker InfoWindowMarker { get; private set; }
 
-        /// <summary>Host entry: the open info window's view from the adapter; null when it shows the
-        /// marker's title and snippet.</summary>
-        public Android.Views.View InfoWindowView { get; private set; }
-
         internal LatLng CameraTarget { get; private set; } = new LatLng(0, 0);
         internal double LatitudeSpan { get; private set; } = 180;
         internal double LongitudeSpan { get; private set; } = 360;
 
         public Marker AddMarker(MarkerOptions options)
         {
-            var marker = new Marker(this, "m" + m_nextMarkerId++, options);
+            var marker = new Marker(this, options);
             m_markers.Add(marker);
             return marker;
         }
 
-        public void SetInfoWindowAdapter(IInfoWindowAdapter adapter) => m_adapter = adapter;
+        /// <summary>The open info window shows the marker's title and snippet; the adapter is not asked.</summary>
+        public void SetInfoWindowAdapter(IInfoWindowAdapter adapter)
+        {
+        }
 
         internal void RemoveMarker(Marker marker)
         {
             m_markers.Remove(marker);
             if (InfoWindowMarker == marker)
-            {
                 InfoWindowMarker = null;
-                InfoWindowView = null;
-            }
         }
 
         /// <summary>Moves the camera; CameraIdle follows on the main thread once it has settled.</summary>
@@ -88,7 +80,6 @@ namespace Android.Gms.Maps
             if (!m_markers.Contains(marker))
                 throw new ArgumentException("The marker is not on this map.", nameof(marker));
             InfoWindowMarker = marker;
-            InfoWindowView = m_adapter?.GetInfoWindow(marker) ?? m_adapter?.GetInfoContents(marker);
             MoveCamera(marker.Position, LatitudeSpan, LongitudeSpan);
         }
 
@@ -168,19 +159,17 @@ namespace Android.Gms.Maps.Model
     {
         readonly GoogleMap m_map;
 
-        internal Marker(GoogleMap map, string id, MarkerOptions options)
+        internal Marker(GoogleMap map, MarkerOptions options)
         {
             if (options.Position == null)
                 throw new ArgumentException("no position is set on the marker options");
             m_map = map;
-            Id = id;
             Position = options.Position;
             Title = options.Title;
             Snippet = options.Snippet;
             Icon = options.Icon;
         }
 
-        public string Id { get; }
         public LatLng Position { get; }
         public string Title { get; }
         public string Snippet { get; }

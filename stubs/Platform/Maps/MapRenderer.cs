@@ -1,11 +1,9 @@
 // Stand-in for Xamarin.Forms.Maps.Android (not served here): Xamarin.FormsMaps.Init and the map
 // renderer, which shows the Forms map's pins as markers on the stand-in GoogleMap, moves its camera
-// for MoveToRegion, reports the camera's region back as VisibleRegion, and turns an info-window tap
-// into the pin's Clicked, as the Android platform does.
+// for MoveToRegion and reports the camera's region back as VisibleRegion, as the Android platform does.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.ComponentModel;
 using Android.App;
 using Android.Content;
 using Android.Gms.Maps;
@@ -19,11 +17,8 @@ namespace Xamarin
 {
     public static class FormsMaps
     {
-        public static bool IsInitialized { get; private set; }
-
         public static void Init(Activity activity, Bundle bundle)
         {
-            IsInitialized = true;
         }
     }
 }
@@ -50,7 +45,6 @@ namespace Xamarin.Forms.Maps.Android
                 if (NativeMap != null)
                 {
                     RemoveMarkers();
-                    NativeMap.InfoWindowClick -= OnInfoWindowClick;
                     NativeMap.CameraIdle -= OnCameraIdle;
                     NativeMap = null;
                 }
@@ -77,9 +71,7 @@ namespace Xamarin.Forms.Maps.Android
         {
             if (map == null)
                 return;
-            map.InfoWindowClick += OnInfoWindowClick;
             map.CameraIdle += OnCameraIdle;
-            map.MyLocationEnabled = Element.IsShowingUser;
             if (Element.LastMoveToRegion != null)
                 MoveToRegion(Element.LastMoveToRegion);
             AddMarkers(Element.Pins as IList);
@@ -91,13 +83,6 @@ namespace Xamarin.Forms.Maps.Android
                 .SetPosition(new LatLng(pin.Position.Latitude, pin.Position.Longitude))
                 .SetTitle(pin.Label)
                 .SetSnippet(pin.Address);
-        }
-
-        protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            base.OnElementPropertyChanged(sender, e);
-            if (e.PropertyName == Map.IsShowingUserProperty.PropertyName && NativeMap != null)
-                NativeMap.MyLocationEnabled = Element.IsShowingUser;
         }
 
         void MoveToRegion(MapSpan span)
@@ -151,12 +136,6 @@ namespace Xamarin.Forms.Maps.Android
             foreach (var pm in m_markers)
                 pm.Marker.Remove();
             m_markers.Clear();
-        }
-
-        void OnInfoWindowClick(object sender, GoogleMap.InfoWindowClickEventArgs e)
-        {
-            var found = m_markers.Find(pm => pm.Marker == e.Marker);
-            found.Pin?.SendTap();
         }
     }
 }

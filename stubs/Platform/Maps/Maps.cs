@@ -79,19 +79,6 @@ namespace Xamarin.Forms.Maps
         public Position Position { get; set; }
         public string Label { get; set; }
         public string Address { get; set; }
-
-        /// <summary>Raised when the pin's info window is tapped.</summary>
-        public event EventHandler Clicked;
-
-        /// <summary>Called by the map renderer when the pin's info window is tapped; false if no one listens.</summary>
-        public bool SendTap()
-        {
-            var handler = Clicked;
-            if (handler == null)
-                return false;
-            handler(this, EventArgs.Empty);
-            return true;
-        }
     }
 
     public class Map : View

@@ -63,7 +63,6 @@ namespace Android.Views
 
         public class LayoutParams : Java.Lang.Object
         {
-            public const int MatchParent = -1;
             public const int WrapContent = -2;
 
             public LayoutParams(int width, int height)
@@ -98,19 +97,14 @@ namespace Android.Views
 
         View Build(XElement el)
         {
-            XNamespace android = "http://schemas.android.com/apk/res/android";
             string tag = el.Name.LocalName;
             View view;
             switch (tag.Substring(tag.LastIndexOf('.') + 1))
             {
                 case "RadioGroup": view = new Android.Widget.RadioGroup(m_context); break;
                 case "RadioButton": view = new Android.Widget.RadioButton(m_context); break;
-                case "EditText": view = new Android.Widget.EditText(m_context); break;
-                case "TextView": view = new Android.Widget.TextView(m_context); break;
                 default: throw new InvalidOperationException("Binary XML file: error inflating class " + tag);
             }
-            if (view is Android.Widget.TextView tv && el.Attribute(android + "text") != null)
-                tv.Text = el.Attribute(android + "text").Value;
             if (view is ViewGroup group)
                 foreach (var child in el.Elements())
                     group.AddView(Build(child));

@@ -17,9 +17,6 @@ namespace Android.Locations
 
     public enum Availability
     {
-        OutOfService = 0,
-        TemporarilyUnavailable = 1,
-        Available = 2,
     }
 
     public class Criteria : Java.Lang.Object
@@ -29,9 +26,6 @@ namespace Android.Locations
 
     public class Location : Java.Lang.Object
     {
-        public Location(string provider) { Provider = provider; }
-
-        public string Provider { get; }
         public double Latitude { get; set; }
         public double Longitude { get; set; }
     }
@@ -102,7 +96,7 @@ namespace Android.Locations
         static Location Fix()
         {
             var p = HostDevice.Position;
-            return p == null ? null : new Location(GpsProvider) { Latitude = p.Value.Latitude, Longitude = p.Value.Longitude };
+            return p == null ? null : new Location { Latitude = p.Value.Latitude, Longitude = p.Value.Longitude };
         }
     }
 }

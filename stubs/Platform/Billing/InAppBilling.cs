@@ -26,7 +26,6 @@ namespace Plugin.InAppBilling
     public enum ConsumptionState
     {
         NoYetConsumed,
-        Consumed,
     }
 
     public enum PurchaseError

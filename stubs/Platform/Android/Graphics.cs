@@ -10,11 +10,6 @@ namespace Android.Graphics
         public static Color Transparent => new Color(0);
 
         public int ToArgb { get; }
-
-        public byte A => (byte)(ToArgb >> 24);
-        public byte R => (byte)(ToArgb >> 16);
-        public byte G => (byte)(ToArgb >> 8);
-        public byte B => (byte)ToArgb;
     }
 }
 

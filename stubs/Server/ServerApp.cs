@@ -20,8 +20,6 @@ namespace JalnevoServer
             public string lastname { get; set; }
             public string email { get; set; }
             public string password { get; set; }
-            public string appversion { get; set; }
-            public int thirdpartyoptin { get; set; }
         }
 
         public static void Main(string[] args)
@@ -48,7 +46,7 @@ namespace JalnevoServer
             api.MapGet("/checkemail", (string email) => store.CheckEmail(email));
             api.MapGet("/user", (string email, string password) => store.Login(email, password));
             api.MapPost("/register", (Registration r, HttpRequest req) =>
-                store.Register(r.firstname, r.lastname, r.email, r.password, r.appversion, r.thirdpartyoptin, req.Scheme + "://" + req.Host));
+                store.Register(r.firstname, r.lastname, r.email, r.password, req.Scheme + "://" + req.Host));
             api.MapGet("/news", (int? p, int? ps) => store.News(p ?? 0, ps ?? 20));
             api.MapGet("/toplist", () => store.TopLists());
             api.MapGet("/toplistitems/{n:int}", (int n) => store.TopListItems(n));

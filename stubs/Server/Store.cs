@@ -18,8 +18,7 @@ namespace JalnevoServer
         public class User
         {
             public int Id;
-            public string Email, Password, FirstName, LastName, AppVersion, Token, Code;
-            public int ThirdPartyOptIn;
+            public string Email, Password, FirstName, LastName, Token, Code;
             public int Status;          // 1 registered, 2 verified
             public string Role;         // null: no role
             public long RoleJoined, RoleExpires;
@@ -194,7 +193,7 @@ namespace JalnevoServer
         }
 
         // The "emailed" verification link is printed and kept as the user's mail.
-        public object Register(string firstname, string lastname, string email, string password, string appversion, int thirdpartyoptin, string baseUrl)
+        public object Register(string firstname, string lastname, string email, string password, string baseUrl)
         {
             lock (m_lock)
             {
@@ -205,7 +204,7 @@ namespace JalnevoServer
                 var u = new User
                 {
                     Id = m_users.Count + 1, Email = email.Trim(), Password = password, FirstName = firstname, LastName = lastname,
-                    AppVersion = appversion, ThirdPartyOptIn = thirdpartyoptin, Token = NewSecret(), Code = NewSecret(), Status = 1
+                    Token = NewSecret(), Code = NewSecret(), Status = 1
                 };
                 m_users.Add(u);
                 string link = baseUrl + "/verify?email=" + Uri.EscapeDataString(u.Email) + "&code=" + u.Code;
@@ -333,7 +332,7 @@ namespace JalnevoServer
             var p = m_places.FirstOrDefault(x => x.id == placeid);
             if (p == null)
                 return new { status = "NOT_FOUND" };
-            return new { status = "OK", result = new { name = p.name, geometry = new { location = new { lat = p.lat, lng = p.lng } } } };
+            return new { status = "OK", result = new { geometry = new { location = new { lat = p.lat, lng = p.lng } } } };
         }
 
         // ---- hooks for tests (nothing over HTTP offers these) ----

@@ -28,7 +28,7 @@ namespace Jalnevo.Tests
         static string Account(bool verified, string role = null, DateTime? expires = null)
         {
             var email = NewEmail();
-            TestApp.Store.Register("Ann", "Lee", email, PWD, "web", 0, TestApp.ServerUrl);
+            TestApp.Store.Register("Ann", "Lee", email, PWD, TestApp.ServerUrl);
             if (verified)
                 ClickVerificationLink(email);
             if (role != null)

@@ -116,7 +116,7 @@ namespace Jalnevo.Tests
         public void AClubWebPageLinkBackIntoTheAppSignsTheMemberIn(string pwd, string after)
         {
             var email = "bo" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
-            TestApp.Store.Register("Bo", "Ray", email, "pw1234", "1", 0, TestApp.ServerUrl);
+            TestApp.Store.Register("Bo", "Ray", email, "pw1234", TestApp.ServerUrl);
             using (var http = new HttpClient())
                 http.GetStringAsync(TestApp.Store.VerificationLink(email)).Wait();
             var host = TestApp.Start((TestApp.LAT, TestApp.LNG));

@@ -21,7 +21,7 @@ namespace Jalnevo.Tests
         internal static Host StartAsClubMember(string first = "Ann")
         {
             var email = first.ToLowerInvariant() + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.org";
-            TestApp.Store.Register(first, "Lee", email, "pw1234", "1", 0, TestApp.ServerUrl);
+            TestApp.Store.Register(first, "Lee", email, "pw1234", TestApp.ServerUrl);
             using (var http = new HttpClient())
                 http.GetStringAsync(TestApp.Store.VerificationLink(email)).Wait();
             TestApp.Store.SetRole(email, "C", null);

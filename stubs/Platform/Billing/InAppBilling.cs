@@ -136,7 +136,7 @@ namespace Plugin.InAppBilling
             return Task.Run(() =>
             {
                 if (!connected)
-                    throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "You are not connected to the Google Play App store.");
+                    throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "Billing is not connected: call ConnectAsync first.");
                 lock (s_purchases)
                     return call();
             });

@@ -26,7 +26,6 @@ namespace Plugin.InAppBilling
     public enum ConsumptionState
     {
         NoYetConsumed,
-        Consumed,
     }
 
     public enum PurchaseError
@@ -137,7 +136,7 @@ namespace Plugin.InAppBilling
             return Task.Run(() =>
             {
                 if (!connected)
-                    throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "You are not connected to the Google Play App store.");
+                    throw new InAppBillingPurchaseException(PurchaseError.ServiceUnavailable, "Billing is not connected: call ConnectAsync first.");
                 lock (s_purchases)
                     return call();
             });

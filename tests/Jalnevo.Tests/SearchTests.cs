@@ -198,17 +198,16 @@ namespace Jalnevo.Tests
 
         [Theory]
         // the radius triples from half a mile until nmax are found or it passes the 30 mile cap
-        [InlineData(51.5136, -0.1365, 1, 1, 7)]
-        [InlineData(51.5136, -0.1365, 40, 40, 42)]
-        [InlineData(51.5136, -0.1365, 80, 42, 42)]
-        public void TheRadiusWidensUntilEnoughAreFoundOrTheCapIsReached(double lat, double lng, int nmax, int count, int total)
+        [InlineData(1, 1, 7)]
+        [InlineData(40, 40, 42)]
+        [InlineData(80, 42, 42)]
+        public void TheRadiusWidensUntilEnoughAreFoundOrTheCapIsReached(int nmax, int count, int total)
         {
             LoadBundledData();
-            var found = DataHelper.searchRestaurantsNearLocation(new DataHelper.Location(lat, lng), new DataHelper.Filter(), out int t, nmax);
+            var found = DataHelper.searchRestaurantsNearLocation(Soho, new DataHelper.Filter(), out int t, nmax);
             Assert.Equal(count, found.Count);
             Assert.Equal(total, t);
-            if (count > 0)
-                Assert.Equal("The Copper Kettle", found[0].Name);
+            Assert.Equal("The Copper Kettle", found[0].Name);
             Assert.Null(DataHelper.searchRestaurantsNearLocation(null, new DataHelper.Filter(), out t, nmax));
         }
 

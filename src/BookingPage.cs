@@ -37,9 +37,11 @@ namespace Jalnevo
         }
 
         private void initBookingHTML() {
+#if DEBUG
             if ((int)Build.VERSION.SdkInt >= 17) {
                Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
+#endif
 			
             m_wvdesc.Source = JalnevoAPI.getBookingURL(m_rst.RestId);
 			

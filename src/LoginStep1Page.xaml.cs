@@ -61,8 +61,10 @@ namespace Jalnevo
 
             // Web content debugging is a static WebView setting that exists from API 17, hence the
             // version check.
+#if DEBUG
             if ((int)Build.VERSION.SdkInt >= 17)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
+#endif
 
             // Relative links in the template resolve against the app's asset folder.
             htmlSource.BaseUrl = @"file:///android_asset/data/";

@@ -34,8 +34,10 @@ namespace Jalnevo
             HtmlWebViewSource htmlSource = new HtmlWebViewSource();
             htmlSource.Html = html;
 
+#if DEBUG
             if ((int)Build.VERSION.SdkInt >= 17)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
+#endif
 
             htmlSource.BaseUrl = @"file:///android_asset/data/";
             wvdesc.Source = htmlSource;

@@ -220,10 +220,12 @@ namespace Jalnevo
 
             var webViewSource = new HtmlWebViewSource();
             webViewSource.Html = bodyhtml;
+#if DEBUG
             if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
+#endif
             webViewSource.BaseUrl = "file:///android_asset/data/";
             wvdesc.Source = webViewSource;
         }
@@ -259,10 +261,12 @@ namespace Jalnevo
 
             var webViewSource = new HtmlWebViewSource();
             webViewSource.Html = bodyhtml;
+#if DEBUG
             if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
+#endif
             webViewSource.BaseUrl = "file:///android_asset/data/";
             wv.Source = webViewSource;
         }

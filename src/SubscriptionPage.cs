@@ -39,10 +39,12 @@ namespace Jalnevo
 
       // SetWebContentsDebuggingEnabled exists only from API level 17. Calling it earlier would
       // fail.
+#if DEBUG
       if ((int)Android.OS.Build.VERSION.SdkInt >= 17)
       {
         Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
       }
+#endif
 
       var source = new HtmlWebViewSource();
       source.Html = sHtml;

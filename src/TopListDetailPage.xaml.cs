@@ -50,8 +50,10 @@ namespace Jalnevo
             HtmlWebViewSource htmlSource = new HtmlWebViewSource();
             htmlSource.Html = html;
 
+#if DEBUG
             if ((int)Build.VERSION.SdkInt >= 17)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
+#endif
 
             htmlSource.BaseUrl = @"file:///android_asset/data/";
             m_wvdesc.Source = htmlSource;

@@ -63,6 +63,7 @@ namespace Jalnevo
             ObservableCollection<GroupedSearchItem> grouped = new ObservableCollection<GroupedSearchItem>();
 
             Search.RootObject placessearch = null;
+            string srchtext = m_srchbr.Text;
 
             try
             {
@@ -142,6 +143,9 @@ namespace Jalnevo
             catch (Exception ex)
             {
             }
+            // a later search has been typed meanwhile: its results stand
+            if (srchtext != m_srchbr.Text)
+                return placessearch;
             m_listview.ItemsSource = (grouped.Count == 0) ? null : grouped[0];
             m_listview.ItemTemplate = new DataTemplate(typeof(TextCell));
             m_listview.ItemTemplate.SetBinding(TextCell.TextProperty, "Name");
@@ -184,6 +188,7 @@ namespace Jalnevo
                     catch (Exception ex)
                     {
                         await DisplayAlert("Error", "Oops. We're having problems accessing the place's location.", "Ok");
+                        return;
                     }
                 }
                 else if (itm.Latitude != 0 || itm.Longitude != 0)

@@ -62,8 +62,8 @@ namespace Jalnevo
                 try
                 {
                     var parms = autologinURI.Query.Substring(1).Split("&");
-                    string email = parms[0].Split("=")[1];
-                    string pwd = parms[1].Split("=")[1];
+                    string email = Uri.UnescapeDataString(parms[0].Split("=", 2)[1]);
+                    string pwd = Uri.UnescapeDataString(parms[1].Split("=", 2)[1]);
                     AppHelper.userEmailSetting = email;
                     AppHelper.userPwdSetting = pwd;
                     await DataHelper.verifyUser();

@@ -261,6 +261,8 @@ namespace Jalnevo
         private string buildChefImage(JalnevoAPI.RestaurantsResponse.Restaurant rst)
         {
             string striconhtml = "";
+            if (rst.images == null)
+                return striconhtml;
             foreach (JalnevoAPI.RestaurantsResponse.Image img in rst.images.image)
             {
                 if (img.type == "CHEF")
@@ -556,10 +558,12 @@ namespace Jalnevo
             strhtml = strhtml.Replace("{MENUS_HTML}", strtemp);
             HtmlWebViewSource htmls = new HtmlWebViewSource();
             htmls.Html = strhtml;
+#if DEBUG
             if ((int)Build.VERSION.SdkInt >= 17)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
+#endif
             htmls.BaseUrl = "file:///android_asset/data/";
 
             m_wvdesc.Source = htmls;

@@ -19,11 +19,13 @@ namespace Jalnevo
 			try {
 				var api = new JalnevoAPI();
 				rrsp = await api.deleteReviewAsync(di);
-				// A non-OK response removes nothing and shows no message; only an exception
-				// produces an alert.
+				// A non-OK response removes nothing and shows the service's error.
 				if (JalnevoAPI.ReviewResponse.isOK(rrsp))
 				{
 					((ObservableCollection<DataHelper.DiaryItem>)MyClubPage.ListView.ItemsSource).Remove(di);
+				}
+				else if (!ReferenceEquals(pge, null)) {
+					await pge.DisplayAlert("Delete review", "We were unable to delete your review (" + rrsp.error + ")", "Close");
 				}
 			} catch (Exception ex) {
 				// With no MyClubPage ancestor the error is silently dropped.

@@ -90,19 +90,21 @@ namespace Jalnevo.Tests
         }
 
         [Theory]
-        // ratings only for this year's survey, up to three survey tabs, the closed notice for a closed record
-        [InlineData("20001", false, true, "&pound;68</span> <span>£££|Opening hours: Mon-Sat 12pm-11pm|<a>2026</a>|<a>2025</a>", "This restaurant has closed|<h2>Menus</h2>")]
-        [InlineData("20022", false, false, "<a>2025</a>|Fish & chips restaurant in London|<b>Food</b> 3 Good", "<h2>Ratings</h2>|Opening hours|<h2>The chef</h2>")]
-        [InlineData("20009", true, false, "This restaurant has closed.|<h2>Ratings</h2>", "<h2>Menus</h2>")]
-        public void TheRestaurantHtmlFollowsTheRecord(string restId, bool closed, bool book, string shown, string hidden)
+        // ratings only for this year's survey, up to three survey tabs, the closed notice for a closed record,
+        // the chef without a picture for a record without images
+        [InlineData("20001", null, true, "&pound;68</span> <span>£££|Opening hours: Mon-Sat 12pm-11pm|<a>2026</a>|<a>2025</a>", "This restaurant has closed|<h2>Menus</h2>")]
+        [InlineData("20022", null, false, "<a>2025</a>|Fish & chips restaurant in London|<b>Food</b> 3 Good", "<h2>Ratings</h2>|Opening hours|<h2>The chef</h2>")]
+        [InlineData("20009", "Status=2", false, "This restaurant has closed.|<h2>Ratings</h2>", "<h2>Menus</h2>")]
+        [InlineData("20031", "Response=replace(Response, '\"images\"', '\"none\"')", true, "<h2>The chef</h2>|Mara Quinn cooks", "background-image")]
+        public void TheRestaurantHtmlFollowsTheRecord(string restId, string change, bool book, string shown, string hidden)
         {
             TestApp.StartActivity();
             new DataHelper().initDatabasesAsync(new ProgressBar());
             MainLooper.RunUntilIdle();
             TestApp.SurveysOfThisYear();
-            if (closed)
+            if (change != null)
                 using (var db = new SQLite.SQLiteConnection(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalnevo2023.db3")))
-                    db.Execute("UPDATE Restaurant SET Status=2 WHERE RestId=?", restId);
+                    db.Execute("UPDATE Restaurant SET " + change + " WHERE RestId=?", restId);
             var page = new RestaurantDetailPage(DataHelper.RestaurantByRestId(restId));
             var html = ((HtmlWebViewSource)Find<Xamarin.Forms.WebView>(page).Source).Html;
             Assert.All(shown.Split('|'), s => Assert.Contains(s, html));

@@ -14,6 +14,8 @@ namespace Jalnevo.Droid
     [Service(Exported = false), IntentFilter(new[] { "com.google.firebase.MESSAGING_EVENT" })]
     public class MyFirebaseMessagingService : FirebaseMessagingService
     {
+        const string CHANNEL_ID = "jalnevo_notifications";
+
         public override void OnNewToken(string p0)
         {
             base.OnNewToken(p0);
@@ -37,7 +39,7 @@ namespace Jalnevo.Droid
             var pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
 
             var defaultSoundUri = global::Android.Media.RingtoneManager.GetDefaultUri(global::Android.Media.RingtoneType.Notification);
-            var notificationBuilder = new AndroidX.Core.App.NotificationCompat.Builder(this)
+            var notificationBuilder = new AndroidX.Core.App.NotificationCompat.Builder(this, CHANNEL_ID)
                                           .SetSmallIcon(Resource.Drawable.notify_panel_notification_icon_bg)
                                           .SetContentTitle(nt.Title)
                                           .SetContentText(nt.Body)
@@ -49,11 +51,14 @@ namespace Jalnevo.Droid
             // older versions.
             if ((int)Build.VERSION.SdkInt >= 21)
             {               
-                int notificationColor = 0x2c3e50;
+                int notificationColor = unchecked((int)0xff2c3e50);
                 notificationBuilder.SetColor(notificationColor);
             }
 
             var notificationManager = global::Android.App.NotificationManager.FromContext(this);
+            // From Android 8 a notification is shown only on a channel the app has created.
+            if ((int)Build.VERSION.SdkInt >= 26)
+                notificationManager.CreateNotificationChannel(new NotificationChannel(CHANNEL_ID, "Notifications", NotificationImportance.Default));
             // Id 0 for every notification means each new message replaces the one before instead
             // of stacking.
             notificationManager.Notify(0, notificationBuilder.Build());

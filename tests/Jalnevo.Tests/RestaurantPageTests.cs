@@ -161,6 +161,8 @@ namespace Jalnevo.Tests
             host.Do("tap My Account");
             var member = Native<Android.Webkit.WebView>(Find<FullHeightWebView>(Shown()));
             Assert.DoesNotContain("Forms", member.WebViewClient.GetType().Name);
+            // another full-height web view beside it leaves its links to it
+            Renderers.AttachAll(new FullHeightWebView(), Droid.MainActivity.thisMainActivity);
             Assert.StartsWith("[page] Club Partners", host.Do("tap Club partners"));
             Assert.Empty(host.Errors);
 

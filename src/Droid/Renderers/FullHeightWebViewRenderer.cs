@@ -16,10 +16,9 @@ namespace Jalnevo.Droid.Renderers
     public class FullHeightWebViewRenderer : WebViewRenderer
     {
         /// <summary>
-        /// Static, so the most recently attached web view receives callbacks from every client
-        /// instance.
+        /// The web view this renderer shows; its own client reports to it.
         /// </summary>
-        static FullHeightWebView m_xwebView;
+        FullHeightWebView m_xwebView;
         public FullHeightWebViewRenderer(Context context) : base(context) { }
 
         protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
@@ -31,12 +30,16 @@ namespace Jalnevo.Droid.Renderers
             {
                 // The client is set only on first attach so a reused control keeps a single
                 // client.
-                Control.SetWebViewClient(new DynamicSizeWebViewClient());
+                Control.SetWebViewClient(new DynamicSizeWebViewClient(this));
             }
         }
 
         private class DynamicSizeWebViewClient : WebViewClient
         {
+            readonly FullHeightWebViewRenderer m_renderer;
+            FullHeightWebView m_xwebView => m_renderer.m_xwebView;
+
+            public DynamicSizeWebViewClient(FullHeightWebViewRenderer renderer) { m_renderer = renderer; }
 
             public override bool ShouldOverrideUrlLoading(Android.Webkit.WebView view, IWebResourceRequest request)
             {

@@ -105,6 +105,7 @@ namespace Jalnevo.Droid.Renderers
                     {
                         var inflater = LayoutInflater.From(this.context);
 
+                        nativeControl.CheckedChange -= NativeControl_ValueChanged;
                         nativeControl = (RadioGroup)inflater.Inflate(Resource.Layout.SegmentedControl, null);
                         for (var i = 0; i < Element.Children.Count; i++)
                         {
@@ -124,8 +125,8 @@ namespace Jalnevo.Droid.Renderers
                         }
                                           
 
-                        // The fresh group needs its own handler; the old group is replaced without
-                        // being unsubscribed.
+                        // The fresh group needs its own handler; the old group was unsubscribed
+                        // above, so it no longer holds this renderer.
                         nativeControl.CheckedChange += NativeControl_ValueChanged;
                         SetNativeControl(nativeControl);
                     }

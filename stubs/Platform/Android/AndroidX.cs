@@ -11,7 +11,7 @@ namespace AndroidX.Core.App
         {
             readonly Notification m_n = new Notification();
 
-            public Builder(Context context) { }
+            public Builder(Context context, string channelId) { m_n.ChannelId = channelId; }
 
             public Builder SetSmallIcon(int icon) { m_n.SmallIcon = icon; return this; }
             public Builder SetContentTitle(string title) { m_n.Title = title; return this; }

@@ -87,14 +87,41 @@ namespace Android.App
         public Android.Net.Uri Sound { get; internal set; }
         public PendingIntent ContentIntent { get; internal set; }
         public int Color { get; internal set; }
+        public string ChannelId { get; internal set; }
+    }
+
+    public enum NotificationImportance
+    {
+        Default = 3,
+    }
+
+    public class NotificationChannel : Java.Lang.Object
+    {
+        public NotificationChannel(string id, string name, NotificationImportance importance) { Id = id; }
+
+        public string Id { get; }
     }
 
     public class NotificationManager : Java.Lang.Object
     {
+        /// <summary>The channels the app has created; they stay for as long as the app is installed.</summary>
+        static readonly System.Collections.Generic.HashSet<string> s_channels = new System.Collections.Generic.HashSet<string>();
+
         public static NotificationManager FromContext(Context context) => new NotificationManager();
 
+        public void CreateNotificationChannel(NotificationChannel channel)
+        {
+            lock (s_channels)
+                s_channels.Add(channel.Id);
+        }
+
+        /// <summary>From Android 8 (API 26) a notification whose channel the app has not created is
+        /// not shown.</summary>
         public void Notify(int id, Notification notification)
         {
+            lock (s_channels)
+                if ((int)Build.VERSION.SdkInt >= 26 && (notification.ChannelId == null || !s_channels.Contains(notification.ChannelId)))
+                    return;
             var posted = StandIns.HostDevice.Notifications;
             lock (posted)
             {

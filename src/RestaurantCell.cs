@@ -186,10 +186,12 @@ namespace Jalnevo
                 // joined with " - ".
                 m_lbfulladdress.Text = DataHelper.buildAddress(" - ", WebUtility.HtmlDecode(Address), DataHelper.getOutboutPostcode(Postcode));
 
-                // Replaces the red pin set in the constructor. This applies in both branches
-                // below.
+                // The grey pin marks a club offer, the red pin (as set in the constructor) any
+                // other venue. This applies in both branches below.
                 if (HasClubOffer)
                     m_imgpin.Source = ImageSource.FromFile("grey_pin.png");
+                else
+                    m_imgpin.Source = ImageSource.FromFile("red_pin.png");
 
 
                 // Taken from the device clock on every bind. A Year equal to the current year
@@ -203,6 +205,7 @@ namespace Jalnevo
                 if (Year >= curyear && FSAInRange(Food) && FSAInRange(Service) && FSAInRange(Ambience))
                 {
                     //rate  
+                    m_lbpricetitle.IsVisible = m_lbfoodtitle.IsVisible = m_lbservicetitle.IsVisible = m_lbambiencetitle.IsVisible = true;
                     m_lbfoodrate.Text = DataHelper.VERBOSE_RATING[Food];
                     // The file name comes from the score, so Food 3 loads "rating3.png".
                     // FSAInRange keeps this to the five files.
@@ -214,14 +217,9 @@ namespace Jalnevo
                     m_lbambiencerate.Text = DataHelper.VERBOSE_RATING[Ambience];
                     m_imgambiencerate.Source = ImageSource.FromFile("rating" + Ambience + ".png");
 
-                    // The club column starts hidden in the constructor and is revealed only here,
+                    // The club column starts hidden in the constructor and is shown only here,
                     // for rated venues with an offer.
-                    if (HasClubOffer)
-                    {
-                        m_lbclubtitle.IsVisible = true;
-                        m_imgclubicon.IsVisible = true;
-                        m_lbcluboffer.IsVisible = true;
-                    }
+                    m_lbclubtitle.IsVisible = m_imgclubicon.IsVisible = m_lbcluboffer.IsVisible = HasClubOffer;
 
                     // A Price of 0 or less shows placeholders instead of a figure or range.
                     if (Price > 0)
@@ -244,9 +242,12 @@ namespace Jalnevo
                 }
                 else
                 {
-                    // Only the titles are hidden. The value labels and images were never filled in
-                    // this branch, so they show nothing.
+                    // The titles and the club column are hidden, and the value labels and images
+                    // are emptied, so they show nothing.
                     m_lbpricetitle.IsVisible = m_lbfoodtitle.IsVisible = m_lbservicetitle.IsVisible = m_lbambiencetitle.IsVisible = false;
+                    m_lbclubtitle.IsVisible = m_imgclubicon.IsVisible = m_lbcluboffer.IsVisible = false;
+                    m_lbprice.Text = m_lbpricerange.Text = m_lbfoodrate.Text = m_lbservicerate.Text = m_lbambiencerate.Text = null;
+                    m_imgfoodrate.Source = m_imgservicerate.Source = m_imgambiencerate.Source = null;
 
                     if(HasClubOffer)
                     {

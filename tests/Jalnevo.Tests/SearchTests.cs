@@ -182,6 +182,34 @@ namespace Jalnevo.Tests
             Assert.Empty(host.Errors);
         }
 
+        /// <summary>The text of each visible label and the file of each visible image, in order.</summary>
+        static IEnumerable<string> Shown(View v) =>
+            !v.IsVisible ? Enumerable.Empty<string>()
+            : v is Layout<View> ly ? ly.Children.SelectMany(Shown)
+            : new[] { v is Label l ? l.FormattedText?.ToString() ?? l.Text : ((FileImageSource)((Image)v).Source)?.File };
+
+        [Fact]
+        public void ARowReboundToAnotherRestaurantShowsWhatANewRowShows()
+        {
+            LoadBundledData();
+            var list = (ListView)((StackLayout)((ContentPage)((NavigationPage)new RestaurantsOnMapPage().Detail).CurrentPage).Content).Children[2];
+            var found = DataHelper.searchRestaurantsNearLocation(Soho, new DataHelper.Filter(), out _, 40);
+            found.Single(r => r.Name == "La Petite Cour").Year--;
+            // rated with and without a club offer, last year's with and without one
+            var rsts = new[] { "The Copper Kettle", "Kaiseki Mori", "La Petite Cour", "The Fishery" }.Select(n => found.Single(r => r.Name == n)).ToList();
+            foreach (var first in rsts)
+                foreach (var then in rsts)
+                {
+                    // a list that recycles its rows binds one row to another restaurant
+                    var row = (ViewCell)list.ItemTemplate.CreateContent();
+                    row.BindingContext = first;
+                    row.BindingContext = then;
+                    var fresh = (ViewCell)list.ItemTemplate.CreateContent();
+                    fresh.BindingContext = then;
+                    Assert.Equal(Shown(fresh.View), Shown(row.View));
+                }
+        }
+
         // ---- the rules the search rests on ----
 
         static readonly DataHelper.Location Soho = new DataHelper.Location(TestApp.LAT, TestApp.LNG);

@@ -506,15 +506,16 @@ namespace Jalnevo
         {
             PlacesDetailPage m_pg;
             LocationManager m_locmgr;
+            String m_locprovider;
             public PlacesLocation(PlacesDetailPage pg)
             {
                 m_pg = pg;
             }
 
             /// <summary>
-            /// Runs the setup only once, while m_locmgr is still null. After that, later calls do
-            /// nothing, including after a failed permission request, because m_locmgr is only
-            /// assigned once permission is granted.
+            /// Runs the setup while m_locmgr is still null: it is kept only once permission is
+            /// granted and a provider is chosen. After that, later calls only request again the
+            /// updates that stopLocationUpdates removed.
             /// </summary>
             public async Task initLocationServiceAsync()
             {
@@ -549,10 +550,13 @@ namespace Jalnevo
                                 Accuracy = Accuracy.Fine
                             };
                             // Picks the first enabled fine-accuracy provider that already has a
-                            // cached fix. A provider with no last known location is skipped even
-                            // if it is enabled.
+                            // cached fix, else the first enabled one, whose updates bring the fix.
                             foreach (string sprovider in m_locmgr.GetProviders(criteriaForLocationService, true))
                             {
+                                if (loc_provider == null)
+                                {
+                                    loc_provider = sprovider;
+                                }
                                 if (m_locmgr.GetLastKnownLocation(sprovider) != null)
                                 {
                                     loc_provider = sprovider;
@@ -564,6 +568,7 @@ namespace Jalnevo
                                 // Zero minimum time and zero distance ask for every update the
                                 // provider sends. Each one is passed through OnLocationChanged.
                                 m_locmgr.RequestLocationUpdates(loc_provider, 0, 0, this);
+                                m_locprovider = loc_provider;
                                 var lastknwnloc = m_locmgr.GetLastKnownLocation(loc_provider);
                                 m_pg.m_trackCurrentLocation = true;
                                 m_pg.m_map.IsShowingUser = true;
@@ -579,6 +584,7 @@ namespace Jalnevo
                             }
                             else
                             {
+                                m_locmgr = null;
                                 await m_pg.DisplayAlert("Need location", "We may be unable to find your current location. Please check your Location services are enabled in Settings.", "Close");
                             }
                         }
@@ -587,11 +593,24 @@ namespace Jalnevo
                             await m_pg.DisplayAlert("Oops!!", "We're unable to work out your current location. Please check your Location services is enabled in Settings.", "Close");
                         }
                     }
+                    else if (m_locprovider != null)
+                    {
+                        // The updates stopped while the page was away start again.
+                        m_locmgr.RequestLocationUpdates(m_locprovider, 0, 0, this);
+                    }
                 }
                 catch (Exception e)
                 {
                     await m_pg.DisplayAlert("Oops!!", "We're unable to work out your current location (" + e.Message + "). Please check your Location services is enabled in Settings.", "Close");
                 }
+            }
+
+            /// <summary>
+            /// Stops the updates while the page is away; initLocationServiceAsync starts them again.
+            /// </summary>
+            public void stopLocationUpdates()
+            {
+                m_locmgr?.RemoveUpdates(this);
             }
 
             /// <summary>
@@ -1019,6 +1038,11 @@ namespace Jalnevo
                 {
                     await DisplayAlert("App setup", "There was an issue setting up the app (" + ex.Message + "). If this persists, please email us the details of the issue to support@foodguide.example", "Subscribe", "Close");
                 }
+            }
+            protected override void OnDisappearing()
+            {
+                base.OnDisappearing();
+                m_pl.stopLocationUpdates();
             }
         }
     }

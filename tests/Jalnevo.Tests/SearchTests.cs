@@ -62,7 +62,7 @@ namespace Jalnevo.Tests
         }
 
         [Theory]
-        [InlineData(false, true, "[alert] Need location: We may be unable to find your current location.")]
+        [InlineData(false, true, "[alert] Current location: We're unable to find your current location.")]
         [InlineData(true, false, "[alert] Oops!!: We're unable to work out your current location.")]
         public void WithoutAFixOrPermissionTheSearchSaysSo(bool fix, bool permission, string alert)
         {
@@ -70,6 +70,28 @@ namespace Jalnevo.Tests
             var screen = host.Do("tap Close");
             Assert.Contains(alert, screen);
             Assert.Empty(Lines(screen, "row"));
+        }
+
+        [Fact]
+        public void TheSearchHearsTheDeviceOnlyWhileShownAndAFixThatComesLater()
+        {
+            var host = TestApp.Start(null);
+            host.Do("tap Close");
+            host.Do("answer Close");
+            host.Do("answer Close");
+            HostDevice.Position = (TestApp.LAT, TestApp.LNG);
+            Assert.StartsWith("The Copper Kettle", Lines(host.Do("screen"), "row")[0]);
+
+            host.Do("tap News");
+            HostDevice.Position = (51.5033, -0.1130);
+            host.Do("tap Search");
+            host.Do("answer Close");
+            host.Do("menu");
+            Assert.StartsWith("The Copper Kettle", Lines(host.Do("menu close"), "row")[0]);
+            HostDevice.Position = (51.5033, -0.1130);
+            host.Do("menu");
+            Assert.StartsWith("Waterloo Wine Rooms", Lines(host.Do("menu close"), "row")[0]);
+            Assert.Empty(host.Errors);
         }
 
         [Fact]

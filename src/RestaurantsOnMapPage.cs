@@ -368,10 +368,10 @@ namespace Jalnevo
             public bool isFilterOn()
             {
                 bool b = false;
-                // Cuisine uses != 0 rather than > 0, so an empty cuisine picker (SelectedIndex -1,
-                // when no cuisines were loaded) also counts as a filter being on.
+                // An empty cuisine picker (SelectedIndex -1, when no cuisines were loaded) counts as
+                // no cuisine filter, as in buildFilter.
                 if ((m_cluboffers.IsToggled) || (m_pkprice.SelectedIndex > 0) || (m_pkfood.SelectedIndex > 0) ||
-                    (m_pkservice.SelectedIndex > 0) || (m_pkambience.SelectedIndex > 0) || (m_pkcuisine.SelectedIndex != 0))
+                    (m_pkservice.SelectedIndex > 0) || (m_pkambience.SelectedIndex > 0) || (m_pkcuisine.SelectedIndex > 0))
                 {
                     b = true;
                 }
@@ -736,8 +736,8 @@ namespace Jalnevo
             /// <summary>
             /// npage 0 starts a fresh search. Page k refetches the first (k+1)*40 results, e.g.
             /// page 2 asks for 120 and scrolls to item 80, the first one of the new page.
-            /// m_loadingdata drops re-entrant calls, and any failure is swallowed, leaving the old
-            /// list in place.
+            /// m_loadingdata drops re-entrant calls, and a failure leaves the old list in place and
+            /// says so.
             /// </summary>
             public void updatePlaces(int npage=0, MapSpan ms = null)
             {
@@ -769,6 +769,7 @@ namespace Jalnevo
                     }
                     catch (Exception)
                     {
+                        DisplayAlert("Error", "Oops. We're having problems accessing the place information.", "Ok");
                     }
                     finally
                     {

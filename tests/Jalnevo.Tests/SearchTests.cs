@@ -62,7 +62,7 @@ namespace Jalnevo.Tests
         }
 
         [Theory]
-        [InlineData(false, true, "[alert] Need location: We may be unable to find your current location.")]
+        [InlineData(false, true, "[alert] Current location: We're unable to find your current location.")]
         [InlineData(true, false, "[alert] Oops!!: We're unable to work out your current location.")]
         public void WithoutAFixOrPermissionTheSearchSaysSo(bool fix, bool permission, string alert)
         {
@@ -70,6 +70,28 @@ namespace Jalnevo.Tests
             var screen = host.Do("tap Close");
             Assert.Contains(alert, screen);
             Assert.Empty(Lines(screen, "row"));
+        }
+
+        [Fact]
+        public void TheSearchHearsTheDeviceOnlyWhileShownAndAFixThatComesLater()
+        {
+            var host = TestApp.Start(null);
+            host.Do("tap Close");
+            host.Do("answer Close");
+            host.Do("answer Close");
+            HostDevice.Position = (TestApp.LAT, TestApp.LNG);
+            Assert.StartsWith("The Copper Kettle", Lines(host.Do("screen"), "row")[0]);
+
+            host.Do("tap News");
+            HostDevice.Position = (51.5033, -0.1130);
+            host.Do("tap Search");
+            host.Do("answer Close");
+            host.Do("menu");
+            Assert.StartsWith("The Copper Kettle", Lines(host.Do("menu close"), "row")[0]);
+            HostDevice.Position = (51.5033, -0.1130);
+            host.Do("menu");
+            Assert.StartsWith("Waterloo Wine Rooms", Lines(host.Do("menu close"), "row")[0]);
+            Assert.Empty(host.Errors);
         }
 
         [Fact]
@@ -180,6 +202,34 @@ namespace Jalnevo.Tests
             Assert.StartsWith("[page] Kaiseki Mori", host.Do("tap Kaiseki Mori"));
             Assert.StartsWith("[page] Search", host.Do("back"));
             Assert.Empty(host.Errors);
+        }
+
+        /// <summary>The text of each visible label and the file of each visible image, in order.</summary>
+        static IEnumerable<string> Shown(View v) =>
+            !v.IsVisible ? Enumerable.Empty<string>()
+            : v is Layout<View> ly ? ly.Children.SelectMany(Shown)
+            : new[] { v is Label l ? l.FormattedText?.ToString() ?? l.Text : ((FileImageSource)((Image)v).Source)?.File };
+
+        [Fact]
+        public void ARowReboundToAnotherRestaurantShowsWhatANewRowShows()
+        {
+            LoadBundledData();
+            var list = (ListView)((StackLayout)((ContentPage)((NavigationPage)new RestaurantsOnMapPage().Detail).CurrentPage).Content).Children[2];
+            var found = DataHelper.searchRestaurantsNearLocation(Soho, new DataHelper.Filter(), out _, 40);
+            found.Single(r => r.Name == "La Petite Cour").Year--;
+            // rated with and without a club offer, last year's with and without one
+            var rsts = new[] { "The Copper Kettle", "Kaiseki Mori", "La Petite Cour", "The Fishery" }.Select(n => found.Single(r => r.Name == n)).ToList();
+            foreach (var first in rsts)
+                foreach (var then in rsts)
+                {
+                    // a list that recycles its rows binds one row to another restaurant
+                    var row = (ViewCell)list.ItemTemplate.CreateContent();
+                    row.BindingContext = first;
+                    row.BindingContext = then;
+                    var fresh = (ViewCell)list.ItemTemplate.CreateContent();
+                    fresh.BindingContext = then;
+                    Assert.Equal(Shown(fresh.View), Shown(row.View));
+                }
         }
 
         // ---- the rules the search rests on ----

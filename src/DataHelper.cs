@@ -887,8 +887,8 @@ namespace Jalnevo
                         {
                             bool bnew = false;
                             DataHelper.Restaurant rst = null;
-                            // When find is false (bundled load) every record is inserted as a new
-                            // row without a lookup.
+                            // When find is false (a bundled load into an empty table) every record
+                            // is inserted as a new row without a lookup.
                             if (find)
                                 rst = RestaurantByRestId(br.id);
                             // A record not found locally gets a new row. Its Id is assigned by
@@ -1019,7 +1019,7 @@ namespace Jalnevo
         /// Wraps a block of raw lines from the bundled file in a response envelope so the normal
         /// parser and insert path can be reused.
         /// </summary>
-        private static void loadRestaurantChunk(SQLiteConnection db, ProgressBar prbar, int nstart, int nmax, string jsrsts)
+        private static void loadRestaurantChunk(SQLiteConnection db, ProgressBar prbar, int nstart, int nmax, string jsrsts, bool find)
         {
             // The lines are joined as they are, so together they must form the body of a JSON
             // array, including any commas between records.
@@ -1031,12 +1031,13 @@ namespace Jalnevo
             var rt = JalnevoAPI.getRestaurants(jsrsts);
             // Bundled data is stored under NEW_RESTAURANTS, so the newest bundled timestamp
             // becomes the starting point for the first remote sync.
-            insertRestaurantsIntoDB(JalnevoAPI.SyncAction.NEW_RESTAURANTS, db, rt, prbar, nstart,nmax);
+            insertRestaurantsIntoDB(JalnevoAPI.SyncAction.NEW_RESTAURANTS, db, rt, prbar, nstart,nmax, find);
         }
 
         /// <summary>
         /// Loads the bundled file one line per entry. nskip is the number of rows already in the
-        /// table, so a load that stopped part way resumes after them.
+        /// table: when a load stopped part way, the file is read again from the start and rows
+        /// already stored are found by RestId and updated, not added twice.
         /// </summary>
         private static void loadRestaurantsFromFileIntoDB(SQLiteConnection db, int nskip, ProgressBar prbar)
         {
@@ -1057,15 +1058,15 @@ namespace Jalnevo
                 int npos = 0;
                 string srst = string.Empty;
                 // Lines are batched so a chunk is flushed on every line index that is a multiple
-                // of 100. For example, with nskip 0 the first chunk holds lines 0 to 100, and
-                // later ones hold lines 101 to 200, and so on.
-                for (int n = nskip; n < nmax; n++)
+                // of 100. For example, the first chunk holds lines 0 to 100, and later ones hold
+                // lines 101 to 200, and so on.
+                for (int n = 0; n < nmax; n++)
                 {
                     srst += lines[n];
 
                     if (n > 0 && (n % 100) == 0)
                     {
-                        loadRestaurantChunk(db, prbar, npos, nmax, srst);
+                        loadRestaurantChunk(db, prbar, npos, nmax, srst, nskip > 0);
                         srst = string.Empty;
                         // npos is the line index of the last flush. It becomes the next chunk's
                         // nstart so progress keeps rising across chunks.
@@ -1075,7 +1076,7 @@ namespace Jalnevo
 
                 //remains
                 if (!string.IsNullOrEmpty(srst))
-                    loadRestaurantChunk(db, prbar, npos, nmax, srst);
+                    loadRestaurantChunk(db, prbar, npos, nmax, srst, nskip > 0);
             }
         }
 

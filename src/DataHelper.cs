@@ -1147,6 +1147,9 @@ namespace Jalnevo
                             db.Insert(c);
                         }
                     }
+                    // Set only when every step above succeeded, so a failed load runs again on
+                    // the next start. The resync loop checks this flag before starting.
+                    AppHelper.isDatabaseLoaded = true;
                 }
                 catch (Exception ex)
                 {
@@ -1158,9 +1161,6 @@ namespace Jalnevo
                         db.Close();
 
                 }
-                // The loaded flag is set even when loading threw and was only logged. The resync
-                // loop checks this flag before starting.
-                AppHelper.isDatabaseLoaded = true;
                 // The closed-restaurant sync starts from the same time as the new-restaurant sync,
                 // the newest timestamp in the bundled data.
                 AppHelper.setLastSyncdSetting(JalnevoAPI.SyncAction.CLOSED_RESTAURANTS, AppHelper.getLastSyncdSetting(JalnevoAPI.SyncAction.NEW_RESTAURANTS));
@@ -1270,9 +1270,9 @@ namespace Jalnevo
            
             int np = 0;
             int totalpgs = -1;
-            // The start time is the stored last-sync time plus one minute. Records stamped within
-            // that minute after the stored time are not requested again.
-            DateTime dtm = AppHelper.getLastSyncdSetting(act).AddMinutes(1); //avoid sending seconds
+            // The start time is the stored last-sync time. The service returns only records
+            // stamped later than it.
+            DateTime dtm = AppHelper.getLastSyncdSetting(act);
 
             while(true)
             {

@@ -26,9 +26,10 @@ namespace Jalnevo
 			if (!File.Exists(path))
 			{
 				try {
-					var client = new WebClient();
-					var uri = new System.Uri(DOMAIN + "/" + img);
-					client.DownloadFile(uri, path);
+					using (var client = new WebClient()) {
+						var uri = new System.Uri(DOMAIN + "/" + img);
+						client.DownloadFile(uri, path);
+					}
 					bOK = true;
 				} catch (Exception ex1) {
 					// Failures are only logged; a partly written file is left in place, and the
@@ -68,7 +69,7 @@ namespace Jalnevo
 			{
 				// Asset paths are relative to the APK assets root, e.g. "data/css_jan/club.css";
 				// Open throws if the asset is missing.
-				Stream ss = Android.App.Application.Context.Assets.Open(sfne);
+				using (Stream ss = Android.App.Application.Context.Assets.Open(sfne))
 				using (Stream ds = new FileStream(dpth + "/" + dfne, FileMode.Create)) {
 					ss.CopyTo(ds);
 					ss.Close();

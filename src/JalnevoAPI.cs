@@ -206,11 +206,12 @@ namespace Jalnevo
                 string rsp = await hct.GetStringAsync(url);
                 obj = JsonConvert.DeserializeObject<JalnevoAPI.NewsResponse.RootObject>(rsp);
 
-                foreach (JalnevoAPI.NewsResponse.Newsitem ni in obj.news.newsitem)
-                {
-                    ni.title = ni.title;
-                    ni.html = this.plainText2HTML(ni.html);
-                }
+                if (obj != null && obj.news != null && obj.news.newsitem != null)
+                    foreach (JalnevoAPI.NewsResponse.Newsitem ni in obj.news.newsitem)
+                    {
+                        ni.title = ni.title;
+                        ni.html = this.plainText2HTML(ni.html);
+                    }
             }
 
             return obj;

@@ -1368,7 +1368,7 @@ namespace Jalnevo
         /// </summary>
         private static List<Restaurant> getRestaurantsNearLocation(Location loc, double radius, Filter flt = null)
         {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             string qs = "SELECT Id,RestId, Status, Name,Address,Location,Postcode,Longitude, Latitude,Cuisine,CuisineId,Image,Year, Price,Food,Service,Ambience,Strapline, IsAdvertiser, HasClubOffer FROM Restaurant ";
 
@@ -1458,7 +1458,7 @@ namespace Jalnevo
         /// </summary>
         public static List<Restaurant> searchRestaurants(string stxt)
         {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             string qs = "SELECT * FROM Restaurant ";
             var args = new List<object>();
@@ -1486,7 +1486,7 @@ namespace Jalnevo
         /// </summary>
         public static List<LocationItem> searchLocations(string stxt)
         {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             List<LocationItem> subd=null;
 
@@ -1506,7 +1506,7 @@ namespace Jalnevo
 
         public static List<Cuisine> allCusines()
             {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             return  db.Query<Cuisine>("SELECT * FROM Cuisine ORDER By Name");
 
@@ -1532,7 +1532,7 @@ namespace Jalnevo
             totalrestcount = 0;
             try
             {
-                SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+                using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
                 List<Restaurant> mysrch = null;
 
                 // The radius starts at RADIUS_RANGE_MILES unless the filter fixes one. A fixed
@@ -1625,7 +1625,7 @@ namespace Jalnevo
         /// </summary>
         public static Restaurant RestaurantById(int id)
         {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             return db.Get<Restaurant>(id);
         }
@@ -1636,7 +1636,7 @@ namespace Jalnevo
         /// </summary>
         public static Restaurant RestaurantByRestId(string rstid)
         {
-            SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
+            using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
             string qs= "SELECT * FROM Restaurant WHERE RestId=?";
 

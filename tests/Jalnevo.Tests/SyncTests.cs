@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Jalnevo;
@@ -88,6 +89,9 @@ namespace Jalnevo.Tests
 
                 Assert.Equal(ids, DataHelper.searchRestaurants("Northern Table").Select(r => r.RestId));
                 Assert.True(Synced(SyncAction.NEW_RESTAURANTS) > NEWEST);
+                // each record's lookup has closed its connection again
+                var dbfile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "jalnevo2023.db3");
+                Assert.InRange(new DirectoryInfo("/proc/self/fd").GetFileSystemInfos().Count(f => f.LinkTarget == dbfile), 0, 1);
             }
             finally
             {

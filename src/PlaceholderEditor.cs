@@ -4,7 +4,7 @@ namespace Jalnevo
 {
     /// <summary>
     /// An editor whose Placeholder and PlaceholderColor (inherited from Forms' InputView) the
-    /// PlacehoderEditorRenderer shows as the native hint.
+    /// PlaceholderEditorRenderer shows as the native hint.
     /// </summary>
     public class PlaceholderEditor : Editor
     {

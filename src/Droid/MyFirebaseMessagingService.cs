@@ -16,9 +16,9 @@ namespace Jalnevo.Droid
     {
         const string CHANNEL_ID = "jalnevo_notifications";
 
-        public override void OnNewToken(string p0)
+        public override void OnNewToken(string token)
         {
-            base.OnNewToken(p0);
+            base.OnNewToken(token);
         }
 
         public override void OnMessageReceived(RemoteMessage message)

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
-using Excepiton = System.Exception;
 using Jalnevo;
 using Jalnevo.Droid.Renderers;
 
@@ -71,7 +70,7 @@ namespace Jalnevo.Droid.Renderers
                     }
                     base.OnPageFinished(view, url);
                 }
-                catch (Excepiton err)
+                catch (System.Exception err)
                 {
                     // Errors are written to the console because async void would otherwise lose
                     // them.

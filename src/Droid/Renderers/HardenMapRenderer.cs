@@ -85,7 +85,7 @@ namespace Jalnevo.Droid.Renderers
             {
                 return;
             }
-            m_map.showDetails(((HardenMap.Pin)customPin).Restaurant);
+            m_map.showDetails(customPin.Restaurant);
         }
 
         Android.Views.View GoogleMap.IInfoWindowAdapter.GetInfoContents (Marker marker)

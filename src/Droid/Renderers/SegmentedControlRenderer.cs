@@ -91,7 +91,7 @@ namespace Jalnevo.Droid.Renderers
                 // Sends the current value once the renderer is attached, so listeners see the
                 // starting selection.
                 case "Renderer":
-                    (Element as SegmentedControl)?.SendValueChanged();
+                    Element.SendValueChanged();
                     break;
                 case (nameof(Element.SelectedSegment)):
 

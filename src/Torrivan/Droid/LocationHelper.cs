@@ -18,7 +18,7 @@ namespace Torrivan.Droid
 	{
         private Page m_pg;
         private LocationManager m_locmgr;
-        private string m_locapvr;
+        private string m_locprovider;
         private Android.Locations.Location m_lastloc;
         private bool m_locchecking = false;
         private DateTime m_lastlocsent=new DateTime(0);
@@ -56,13 +56,13 @@ namespace Torrivan.Droid
                             // Takes the first enabled provider that meets high accuracy. If none
                             // qualifies, the provider name is empty and the request below is
                             // expected to throw into the catch.
-                            m_locapvr = acceptableLocationProviders.First();
+                            m_locprovider = acceptableLocationProviders.First();
                         }
                         else
                         {
-                            m_locapvr = string.Empty;
+                            m_locprovider = string.Empty;
                         }
-						Android.Locations.Location loc = m_locmgr.GetLastKnownLocation(m_locapvr);
+						Android.Locations.Location loc = m_locmgr.GetLastKnownLocation(m_locprovider);
             			// A fix at exactly zero latitude or longitude is treated as no fix, so a
             			// stale cached position of 0,0 is never recorded.
             			if(loc != null && loc.Latitude != 0 && loc.Longitude != 0) {
@@ -70,7 +70,7 @@ namespace Torrivan.Droid
             			}
                     }
                     // Zero time and zero distance ask for every update the provider produces.
-                    m_locmgr.RequestLocationUpdates(m_locapvr, 0, 0, this);
+                    m_locmgr.RequestLocationUpdates(m_locprovider, 0, 0, this);
                     m_locchecking = true;
                 }
             }

@@ -7,12 +7,12 @@ using ColorExtensions = Xamarin.Forms.Platform.Android.ColorExtensions;
 using Jalnevo;
 using Jalnevo.Droid.Renderers;
 
-[assembly: ExportRenderer(typeof(PlaceholderEditor), typeof(PlacehoderEditorRenderer))]
+[assembly: ExportRenderer(typeof(PlaceholderEditor), typeof(PlaceholderEditorRenderer))]
 namespace Jalnevo.Droid.Renderers
 {
-    public class PlacehoderEditorRenderer : EditorRenderer
+    public class PlaceholderEditorRenderer : EditorRenderer
     {
-        public PlacehoderEditorRenderer(Context context)
+        public PlaceholderEditorRenderer(Context context)
             : base(context)
         {
         }

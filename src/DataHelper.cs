@@ -14,7 +14,7 @@ namespace Jalnevo
 {
     public class DataHelper
     {
-        private static bool m_resyning = false;
+        private static bool m_resyncing = false;
 
         public class Location
         {
@@ -305,7 +305,7 @@ namespace Jalnevo
         /// Returns the text before the first space. For example, "SW1A 1AA" gives "SW1A". A
         /// postcode with no space is returned whole, and null or empty gives an empty string.
         /// </summary>
-        public static string getOutboutPostcode(string pc)
+        public static string getOutboundPostcode(string pc)
         {
             string oc = string.Empty;
             if (!string.IsNullOrEmpty(pc))
@@ -862,7 +862,7 @@ namespace Jalnevo
                         // Status 1 is the only status stored as a full record. Any other status
                         // only updates the Status of an existing row so the searches filtering on
                         // Status=1 drop it.
-                        if (br.status != 1) //only process open
+                        if (br.status != (int)JalnevoAPI.RestaurantsResponse.STATUS.Open) //only process open
                         {
                             // This lookup opens its own connection rather than using db.
                             var rst = RestaurantByRestId(br.id);
@@ -971,12 +971,12 @@ namespace Jalnevo
                                     ushort nf;
                                     ushort ns;
                                     ushort na;
-                                    if (ushort.TryParse(sv.f, out nf) && ushort.TryParse(sv.a, out ns) && ushort.TryParse(sv.s, out na)) //if find in a year
+                                    if (ushort.TryParse(sv.f, out nf) && ushort.TryParse(sv.a, out na) && ushort.TryParse(sv.s, out ns)) //if find in a year
                                     {
                                         rst.Year = sv.year;
                                         rst.Food = nf;
-                                        rst.Service = na;
-                                        rst.Ambience = ns;
+                                        rst.Service = ns;
+                                        rst.Ambience = na;
                                         // Later surveys are ignored once ratings are found, even
                                         // if an earlier one supplied the price.
                                         break;
@@ -1321,19 +1321,18 @@ namespace Jalnevo
 
             while (bwrk)
             {
-                // m_resyning is a static flag, so a loop started by another DataHelper instance is
+                // m_resyncing is a static flag, so a loop started by another DataHelper instance is
                 // seen here. While that pass runs, this iteration only sleeps and checks again.
-                if (!m_resyning)
+                if (!m_resyncing)
                 {
-                    m_resyning = true;
+                    m_resyncing = true;
                     SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
                     try
                     {
                         // NEW_RESTAURANTS runs before CLOSED_RESTAURANTS on the same connection.
                         // Each keeps its own last-sync time in settings.
                         nrs = await processSyncRestaurantData(db, JalnevoAPI.SyncAction.NEW_RESTAURANTS);
-                        int n = nrs;
-                        nrs = n + await processSyncRestaurantData(db, JalnevoAPI.SyncAction.CLOSED_RESTAURANTS);
+                        nrs += await processSyncRestaurantData(db, JalnevoAPI.SyncAction.CLOSED_RESTAURANTS);
                     }
                     catch (Exception ex)
                     {
@@ -1346,7 +1345,7 @@ namespace Jalnevo
                     {
                         // The flag is cleared on every exit path so a later iteration or caller
                         // can start a new pass.
-                        m_resyning = false;
+                        m_resyncing = false;
 
                         if (db != null)
                             db.Close();
@@ -1447,9 +1446,7 @@ namespace Jalnevo
                 }
             }
 
-            var subd =  db.Query<Restaurant>(qs);
-
-            return subd;
+            return db.Query<Restaurant>(qs);
         }
 
         /// <summary>
@@ -1475,9 +1472,7 @@ namespace Jalnevo
 
             qs += " ORDER BY Name";
 
-            var subd = db.Query<Restaurant>(qs, args.ToArray());
-
-            return subd;
+            return db.Query<Restaurant>(qs, args.ToArray());
         }
 
         /// <summary>
@@ -1504,7 +1499,7 @@ namespace Jalnevo
             return subd;
         }
 
-        public static List<Cuisine> allCusines()
+        public static List<Cuisine> allCuisines()
             {
             using SQLiteConnection db = new SQLiteConnection(getDatabaseFullFilename(JALNEVO_DB));
 
@@ -1640,8 +1635,7 @@ namespace Jalnevo
 
             string qs= "SELECT * FROM Restaurant WHERE RestId=?";
 
-            var rd=db.FindWithQuery<Restaurant>(qs, rstid);
-            return rd;
+            return db.FindWithQuery<Restaurant>(qs, rstid);
         }
 
         /// <summary>

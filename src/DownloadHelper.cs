@@ -47,8 +47,7 @@ namespace Jalnevo
 		/// </summary>
 		public static string getDownloadPath()
 		{
-			string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), DownloadHelper.DATA_FOLDER);
-			return path;
+			return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), DownloadHelper.DATA_FOLDER);
 		}
 
 		static string getAssetPath()

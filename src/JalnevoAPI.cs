@@ -506,9 +506,9 @@ namespace Jalnevo
             return tknrsp;
         }
 
-        public async Task<JalnevoAPI.ToplListsResponse.RootObject> getTopListsAsync()
+        public async Task<JalnevoAPI.TopListsResponse.RootObject> getTopListsAsync()
         {
-            JalnevoAPI.ToplListsResponse.RootObject obj = null;
+            JalnevoAPI.TopListsResponse.RootObject obj = null;
 
             using (HttpClient hct = this.buildHttpClient())
             {
@@ -518,14 +518,14 @@ namespace Jalnevo
                     "{0}/toplist", JALNEVO_URL);
 
                 string rsp = await hct.GetStringAsync(url);
-                obj = JsonConvert.DeserializeObject<JalnevoAPI.ToplListsResponse.RootObject>(rsp);
+                obj = JsonConvert.DeserializeObject<JalnevoAPI.TopListsResponse.RootObject>(rsp);
             }
             return obj;
         }
 
-        public async Task<JalnevoAPI.ToplListResponse.RootObject> getTopListAsync(int ix)
+        public async Task<JalnevoAPI.TopListResponse.RootObject> getTopListAsync(int ix)
         {
-            JalnevoAPI.ToplListResponse.RootObject obj = null;
+            JalnevoAPI.TopListResponse.RootObject obj = null;
 
             using (HttpClient hct = this.buildHttpClient())
             {
@@ -535,7 +535,7 @@ namespace Jalnevo
                     "{0}/toplistitems/{1}", JALNEVO_URL, ix);
 
                 string rsp = await hct.GetStringAsync(url);
-                obj = JsonConvert.DeserializeObject<JalnevoAPI.ToplListResponse.RootObject>(rsp);
+                obj = JsonConvert.DeserializeObject<JalnevoAPI.TopListResponse.RootObject>(rsp);
             }
             return obj;
         }
@@ -1134,7 +1134,7 @@ namespace Jalnevo
             CLOSED_RESTAURANTS = 1
         }
 
-        public class ToplListResponse
+        public class TopListResponse
         {
             public class Item
             {
@@ -1151,7 +1151,7 @@ namespace Jalnevo
             {
                 #region Properties
 
-                public List<JalnevoAPI.ToplListResponse.Item> item { get; set; }
+                public List<JalnevoAPI.TopListResponse.Item> item { get; set; }
 
                 #endregion
             }
@@ -1162,13 +1162,13 @@ namespace Jalnevo
 
                 public int success { get; set; }
                 public int total { get; set; }
-                public JalnevoAPI.ToplListResponse.Items items { get; set; }
+                public JalnevoAPI.TopListResponse.Items items { get; set; }
 
                 #endregion
 
             }
 
-            public static bool isOK(JalnevoAPI.ToplListResponse.RootObject rsp)
+            public static bool isOK(JalnevoAPI.TopListResponse.RootObject rsp)
             {
                 return (rsp.success == 1);
             }
@@ -1176,7 +1176,7 @@ namespace Jalnevo
         }
 
 
-        public class ToplListsResponse
+        public class TopListsResponse
         {
             public class Toplist
             {
@@ -1193,7 +1193,7 @@ namespace Jalnevo
             {
                 #region Properties
 
-                public List<JalnevoAPI.ToplListsResponse.Toplist> toplist { get; set; }
+                public List<JalnevoAPI.TopListsResponse.Toplist> toplist { get; set; }
 
                 #endregion
             }
@@ -1204,13 +1204,13 @@ namespace Jalnevo
 
                 public int success { get; set; }
                 public string total { get; set; }
-                public JalnevoAPI.ToplListsResponse.Toplists toplists { get; set; }
+                public JalnevoAPI.TopListsResponse.Toplists toplists { get; set; }
 
                 #endregion
 
             }
 
-            public static bool isOK(JalnevoAPI.ToplListsResponse.RootObject rsp)
+            public static bool isOK(JalnevoAPI.TopListsResponse.RootObject rsp)
             {
                 return (rsp.success == 1);
             }

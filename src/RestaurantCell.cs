@@ -182,9 +182,9 @@ namespace Jalnevo
                 // Names may hold HTML entities; for example "&amp;" is shown as "&".
                 m_lbtitle.Text = WebUtility.HtmlDecode(Name);
                 m_lbsummary.Text = WebUtility.HtmlDecode(DataHelper.buildStrapline(Strapline, Cuisine, Location));
-                // Only the address is decoded; the postcode goes through getOutboutPostcode and is
+                // Only the address is decoded; the postcode goes through getOutboundPostcode and is
                 // joined with " - ".
-                m_lbfulladdress.Text = DataHelper.buildAddress(" - ", WebUtility.HtmlDecode(Address), DataHelper.getOutboutPostcode(Postcode));
+                m_lbfulladdress.Text = DataHelper.buildAddress(" - ", WebUtility.HtmlDecode(Address), DataHelper.getOutboundPostcode(Postcode));
 
                 // The grey pin marks a club offer, the red pin (as set in the constructor) any
                 // other venue. This applies in both branches below.

@@ -285,7 +285,7 @@ namespace Jalnevo
             strhtml = strhtml.Replace("{CUISINE}", m_rst.Cuisine);
             strhtml = strhtml.Replace("{TITLE}", m_rst.Name);
             strhtml = strhtml.Replace("{ADDRESS}", m_rst.Address);
-            strhtml = strhtml.Replace("{POSTCODE}", DataHelper.getOutboutPostcode(m_rst.Postcode));
+            strhtml = strhtml.Replace("{POSTCODE}", DataHelper.getOutboundPostcode(m_rst.Postcode));
             strhtml = strhtml.Replace("{FULLADDRESS}", DataHelper.buildAddress(", ", m_rst.Address, m_rst.Location, m_rst.Postcode));
             strhtml = strhtml.Replace("{STRAPLINE}", DataHelper.buildStrapline(m_rst.Strapline, m_rst.Cuisine, m_rst.Location));
             strhtml = strhtml.Replace("{LAT}", m_rst.Latitude.ToString());

@@ -265,7 +265,7 @@ namespace Jalnevo
                 {
                     if (m_pkcuisine.Items.Count == 0)
                     {
-                        List<DataHelper.Cuisine> cs = DataHelper.allCusines();
+                        List<DataHelper.Cuisine> cs = DataHelper.allCuisines();
                         if (cs.Count > 0)
                         {
                             m_pkcuisine.Items.Add("Any");
@@ -281,7 +281,7 @@ namespace Jalnevo
                 }
             }
             /// <summary>
-            /// If allCusines() throws or returns nothing, the picker is left with no items and
+            /// If allCuisines() throws or returns nothing, the picker is left with no items and
             /// SelectedIndex -1.
             /// </summary>
             Picker buildCuisinePicker()
@@ -295,7 +295,7 @@ namespace Jalnevo
                 };
                 try
                 {
-                    List<DataHelper.Cuisine> cs = DataHelper.allCusines();
+                    List<DataHelper.Cuisine> cs = DataHelper.allCuisines();
                     if (cs.Count > 0)
                     {
                         pk.Items.Add("Any");
@@ -435,9 +435,9 @@ namespace Jalnevo
                     }
                     if (m_pkcuisine.SelectedIndex > 0)
                     {
-                        List<DataHelper.Cuisine> cs = DataHelper.allCusines();
+                        List<DataHelper.Cuisine> cs = DataHelper.allCuisines();
                         // Same offset as buildFilter: picker index 1 is the first entry of
-                        // allCusines().
+                        // allCuisines().
                         desc += "Cuisine (" + cs[m_pkcuisine.SelectedIndex - 1].Name + ") ";
                     }
                 }
@@ -492,10 +492,10 @@ namespace Jalnevo
                 }
                 if (m_pkcuisine.SelectedIndex > 0)
                 {
-                    // The cuisine picker holds "Any" followed by allCusines() in order, so index-1
-                    // selects the matching cuisine. This relies on allCusines() returning the same
+                    // The cuisine picker holds "Any" followed by allCuisines() in order, so index-1
+                    // selects the matching cuisine. This relies on allCuisines() returning the same
                     // list, in the same order, as when the picker was filled.
-                    List<DataHelper.Cuisine> cs = DataHelper.allCusines();
+                    List<DataHelper.Cuisine> cs = DataHelper.allCuisines();
                     fl.CuisineId = cs[m_pkcuisine.SelectedIndex-1].Id;
                 }
                 return fl;

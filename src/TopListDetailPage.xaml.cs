@@ -13,9 +13,9 @@ namespace Jalnevo
     {
         private WebView m_wvdesc;
         private StackLayout m_layout;
-        private JalnevoAPI.ToplListsResponse.Toplist m_tli;
+        private JalnevoAPI.TopListsResponse.Toplist m_tli;
 
-        public JalnevoAPI.ToplListsResponse.Toplist TopListItem
+        public JalnevoAPI.TopListsResponse.Toplist TopListItem
         {
             set { m_tli = value; }
             get { return m_tli; }
@@ -70,7 +70,7 @@ namespace Jalnevo
         /// <summary>
         /// createControls must run first, since the HTML is assigned to m_wvdesc.
         /// </summary>
-        public TopListDetailPage(JalnevoAPI.ToplListsResponse.Toplist tli)
+        public TopListDetailPage(JalnevoAPI.TopListsResponse.Toplist tli)
         {
             m_tli = tli;
             Title = tli.name;

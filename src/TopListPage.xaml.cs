@@ -17,20 +17,20 @@ namespace Jalnevo
         private const int TITLE_HEIGHT = 17;
         private const int SUMMARY_HEIGHT = 14;
         private const int ROW_HEIGHT = 70;
-        private JalnevoAPI.ToplListsResponse.Toplist m_tl;
-        private JalnevoAPI.ToplListResponse.Items m_itms;
+        private JalnevoAPI.TopListsResponse.Toplist m_tl;
+        private JalnevoAPI.TopListResponse.Items m_itms;
         /// <summary>
         /// Zero-based position of the list in the index; the API takes it one-based.
         /// </summary>
         private int m_ix;
 
-        public JalnevoAPI.ToplListsResponse.Toplist Toplist
+        public JalnevoAPI.TopListsResponse.Toplist Toplist
         {
             set { m_tl = value; }
             get { return m_tl; }
         }
 
-        public TopListPage(JalnevoAPI.ToplListsResponse.Toplist tl, int ix)
+        public TopListPage(JalnevoAPI.TopListsResponse.Toplist tl, int ix)
         {
             m_tl = tl;
             m_ix = ix;
@@ -46,8 +46,8 @@ namespace Jalnevo
                 AppHelper.pushNetworkActivity("loading...", true);
                 JalnevoAPI api = new JalnevoAPI();
                 // Position 0 asks for list 1.
-                JalnevoAPI.ToplListResponse.RootObject dta = await api.getTopListAsync(m_ix + 1);
-                if (JalnevoAPI.ToplListResponse.isOK(dta))
+                JalnevoAPI.TopListResponse.RootObject dta = await api.getTopListAsync(m_ix + 1);
+                if (JalnevoAPI.TopListResponse.isOK(dta))
                 {
                     m_itms = dta.items;
                     // Ranks start at 1, giving titles like "1 - Name" in server order.

@@ -21,7 +21,7 @@ namespace Jalnevo
         /// Kept so a tap can map a row index back to the full list record; rows and m_rsp.toplist
         /// share order.
         /// </summary>
-        private JalnevoAPI.ToplListsResponse.RootObject m_rsp = null;
+        private JalnevoAPI.TopListsResponse.RootObject m_rsp = null;
 
         public TopListsPage()
         {
@@ -38,7 +38,7 @@ namespace Jalnevo
                 AppHelper.pushNetworkActivity("loading...", true);
                 JalnevoAPI api = new JalnevoAPI();
                 m_rsp = await api.getTopListsAsync();
-                if (JalnevoAPI.ToplListsResponse.isOK(m_rsp))
+                if (JalnevoAPI.TopListsResponse.isOK(m_rsp))
                 {
                     List<DataHelper.TopListItem> items = new List<DataHelper.TopListItem>();
                     foreach (var toplist in m_rsp.toplists.toplist)
@@ -63,7 +63,7 @@ namespace Jalnevo
             // Row position equals the index into m_rsp.toplists.toplist because both lists are
             // built in the same order.
             int i = (m_listview.ItemsSource as List<DataHelper.TopListItem>).IndexOf(e.Item as DataHelper.TopListItem);
-            JalnevoAPI.ToplListsResponse.Toplist tlitem = m_rsp.toplists.toplist[i];
+            JalnevoAPI.TopListsResponse.Toplist tlitem = m_rsp.toplists.toplist[i];
             ((ListView)sender).SelectedItem = null; // de-select
             await Navigation.PushAsync(new TopListPage(tlitem, i));
         }

@@ -38,7 +38,7 @@ namespace Jalnevo
 
         private void initBookingHTML() {
 #if DEBUG
-            if ((int)Build.VERSION.SdkInt >= 17) {
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1) {
                Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }
 #endif

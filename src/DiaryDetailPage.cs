@@ -51,13 +51,9 @@ namespace Jalnevo {
 
 		ViewCell buildEditorViewCell(Editor edt)
 		{
-			ViewCell c = null;
-
-			c = new ViewCell() {
+			return new ViewCell() {
 				View = edt
 			};
-
-			return c;
 		}
 
 		bool validateForm()

@@ -76,14 +76,14 @@ namespace Jalnevo
                         if(restaurants != null && restaurants.Count > 0)
                         {
                             GroupedSearchItem header = new GroupedSearchItem { LongName = "Restaurants", ShortName = "R" };
-                            foreach (var loc in restaurants)
+                            foreach (var rst in restaurants)
                             {
                                 var item = new SearchItem();
-                                item.Name = WebUtility.HtmlDecode(loc.Name);
-                                item.Detail = loc.Address + ", " + loc.Postcode + ", " + loc.Location;
-                                item.Latitude = loc.Latitude;
-                                item.Longitude = loc.Longitude;
-                                item.RestId = loc.Id;
+                                item.Name = WebUtility.HtmlDecode(rst.Name);
+                                item.Detail = rst.Address + ", " + rst.Postcode + ", " + rst.Location;
+                                item.Latitude = rst.Latitude;
+                                item.Longitude = rst.Longitude;
+                                item.RestId = rst.Id;
                                 header.Add(item);
                             }
                             grouped.Add(header);

@@ -62,7 +62,7 @@ namespace Jalnevo
             // Web content debugging is a static WebView setting that exists from API 17, hence the
             // version check.
 #if DEBUG
-            if ((int)Build.VERSION.SdkInt >= 17)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
 #endif
 

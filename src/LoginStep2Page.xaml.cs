@@ -35,7 +35,7 @@ namespace Jalnevo
             htmlSource.Html = html;
 
 #if DEBUG
-            if ((int)Build.VERSION.SdkInt >= 17)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
 #endif
 
@@ -99,8 +99,8 @@ namespace Jalnevo
         private void OnNavigating(object sender, WebNavigatingEventArgs e)
         {
             // new Uri throws on a relative or malformed URL; that is not caught here.
-            Uri u1 = new Uri(e.Url);
-            switch (u1.Scheme)
+            Uri uri = new Uri(e.Url);
+            switch (uri.Scheme)
             {
                 case "http":
                 case "https":
@@ -108,7 +108,7 @@ namespace Jalnevo
                 case "mailto":
                     try
                     {
-                        Device.OpenUri(u1);
+                        Device.OpenUri(uri);
                         // Navigation is cancelled only when opening succeeded; on failure the view
                         // loads the link itself.
                         e.Cancel = true;

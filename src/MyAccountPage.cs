@@ -29,7 +29,7 @@ namespace Jalnevo
     /// Checks run from highest access to lowest, so a user with club access is shown as Platinum
     /// Club even if a subscription is also active.
     /// </summary>
-    void updateSubsciptionControls()
+    void updateSubscriptionControls()
     {
       string l_role;
       string l_expires;
@@ -85,7 +85,7 @@ namespace Jalnevo
 
     void updateControls()
     {
-      updateSubsciptionControls();
+      updateSubscriptionControls();
 
       // A non-empty token counts as logged in.
       if (!String.IsNullOrEmpty(AppHelper.userTokenSetting))
@@ -160,7 +160,7 @@ namespace Jalnevo
         }
 
         // Refreshes the labels only on the path that did not throw.
-        updateSubsciptionControls();
+        updateSubscriptionControls();
       }
       catch (Plugin.InAppBilling.InAppBillingPurchaseException eppe)
       {

@@ -57,11 +57,9 @@ namespace Jalnevo
 
                 JalnevoAPI api = new JalnevoAPI();
                 // Requests 20 news items starting at offset 0.
-                JalnevoAPI.NewsResponse.RootObject rsp = await api.getNewsAsync(null, 0, 20);
-
                 // The whole response is kept so that OnItemTapped can pass the full news item,
                 // including its HTML body, to the detail page.
-                this.m_rsp = rsp;
+                this.m_rsp = await api.getNewsAsync(null, 0, 20);
 
                 // If the response is not OK, the list keeps its previous items and no alert is
                 // shown; only an exception shows the alert.

@@ -40,7 +40,7 @@ namespace Jalnevo
             htmlSource.Html = template;
 
 #if DEBUG
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 17)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.JellyBeanMr1)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }

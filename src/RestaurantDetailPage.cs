@@ -197,8 +197,7 @@ namespace Jalnevo
 
         private string buildSurveyTab(JalnevoAPI.RestaurantsResponse.Survey srv, int tabid)
         {
-            string strhtml = string.Format("<li class=\"tab-link{0}\" data-tab=\"tab-{1}\"><a>{2}</a></li>", tabid == 1 ? " current" : "", tabid, srv.year);
-            return strhtml;
+            return string.Format("<li class=\"tab-link{0}\" data-tab=\"tab-{1}\"><a>{2}</a></li>", tabid == 1 ? " current" : "", tabid, srv.year);
         }
 
         private string buildInfoItem(bool itm, string tle, string icn)
@@ -350,7 +349,7 @@ namespace Jalnevo
             }
             // replace the closed html
             strtemp = string.Empty;
-            if (m_rst.Status == 2)
+            if (m_rst.Status == (int)JalnevoAPI.RestaurantsResponse.STATUS.Closed)
             {
                 strtemp = File.ReadAllText(DownloadHelper.getDownloadPath() + "/restaurant_closed_template.html");
             }
@@ -443,12 +442,12 @@ namespace Jalnevo
                 strtemp = strtemp.Replace("{FOOD}", m_rst.Food.ToString());
                 strtemp = strtemp.Replace("{SERVICE}", m_rst.Service.ToString());
                 strtemp = strtemp.Replace("{AMBIENCE}", m_rst.Ambience.ToString());
-                strtemp = strtemp.Replace("{FOOD_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Food]);
-                strtemp = strtemp.Replace("{SERVICE_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Service]);
-                strtemp = strtemp.Replace("{AMBIENCE_VERBOSE}", DataHelper.VERBOSE_RATING[(int)m_rst.Ambience]);
-                strtemp = strtemp.Replace("{FOOD_PIE}", PIE_RATING[(int)m_rst.Food].ToString());
-                strtemp = strtemp.Replace("{SERVICE_PIE}", PIE_RATING[(int)m_rst.Service].ToString());
-                strtemp = strtemp.Replace("{AMBIENCE_PIE}", PIE_RATING[(int)m_rst.Ambience].ToString());
+                strtemp = strtemp.Replace("{FOOD_VERBOSE}", DataHelper.VERBOSE_RATING[m_rst.Food]);
+                strtemp = strtemp.Replace("{SERVICE_VERBOSE}", DataHelper.VERBOSE_RATING[m_rst.Service]);
+                strtemp = strtemp.Replace("{AMBIENCE_VERBOSE}", DataHelper.VERBOSE_RATING[m_rst.Ambience]);
+                strtemp = strtemp.Replace("{FOOD_PIE}", PIE_RATING[m_rst.Food].ToString());
+                strtemp = strtemp.Replace("{SERVICE_PIE}", PIE_RATING[m_rst.Service].ToString());
+                strtemp = strtemp.Replace("{AMBIENCE_PIE}", PIE_RATING[m_rst.Ambience].ToString());
             }
             strhtml = strhtml.Replace("{RATING_HTML}", strtemp);
             // replace the slider html
@@ -559,7 +558,7 @@ namespace Jalnevo
             HtmlWebViewSource htmls = new HtmlWebViewSource();
             htmls.Html = strhtml;
 #if DEBUG
-            if ((int)Build.VERSION.SdkInt >= 17)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
             {
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
             }

@@ -155,19 +155,19 @@ namespace Jalnevo
                     Intent = TableIntent.Form,
                     Root = new TableRoot("Filter") {
                         new TableSection("Platinum Club") {
-                            (Cell)buildClubCell("Partners", m_cluboffers),
+                            buildClubCell("Partners", m_cluboffers),
                         },
                         new TableSection("Options") {
-                            (Cell)buildViewCell("Order by", m_pkorder),
-                            (Cell)buildViewCell("Limit radius", m_pkradius),
+                            buildViewCell("Order by", m_pkorder),
+                            buildViewCell("Limit radius", m_pkradius),
                         },
                         new TableSection("Filter") {
-                            (Cell)buildViewCell("Max Price", m_pkprice),
-                            (Cell)buildViewCell("Food", m_pkfood),
-                            (Cell)buildViewCell("Service", m_pkservice),
-                            (Cell)buildViewCell("Ambience", m_pkambience),
-                            (Cell)buildViewCell("Cuisine", m_pkcuisine),
-                            (Cell)new ViewCell { View = btse },
+                            buildViewCell("Max Price", m_pkprice),
+                            buildViewCell("Food", m_pkfood),
+                            buildViewCell("Service", m_pkservice),
+                            buildViewCell("Ambience", m_pkambience),
+                            buildViewCell("Cuisine", m_pkcuisine),
+                            new ViewCell { View = btse },
                         },
                     },
                 };

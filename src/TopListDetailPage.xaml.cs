@@ -51,7 +51,7 @@ namespace Jalnevo
             htmlSource.Html = html;
 
 #if DEBUG
-            if ((int)Build.VERSION.SdkInt >= 17)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr1)
                 Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
 #endif
 

@@ -57,7 +57,7 @@ namespace Jalnevo
 			DataHelper.DiaryItem di = (DataHelper.DiaryItem)mi.CommandParameter;
 			// The task is not awaited; the handler returns at once and deletion completes in the
 			// background.
-			var rrsp = DeleteReview(pge, di);
+			DeleteReview(pge, di);
 		}
 
 
